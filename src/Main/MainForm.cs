@@ -1,0 +1,140 @@
+using System.Drawing.Drawing2D;
+using System.Media;
+using Pelravia.Shared;
+
+namespace Pelravia;
+
+internal sealed partial class MainForm : Form
+{
+    private const int MaxShown = 1000;
+
+    private readonly bool demo;
+    private readonly bool openSetup;
+    private readonly bool startHidden;
+    private readonly InboxWatcher watcher;
+    private readonly AppState state;
+    private PhoneContacts phoneContacts;
+    private HistoryData history;
+    private Dictionary<string, string> backupNames;
+    private Conversation? current;
+    private IPhoneLink? link;
+    private bool suppressSelect;
+    private bool paused;
+    private bool exiting;
+    private bool toldAboutTray;
+    private bool loadingHistory;
+    private bool askedPassword;
+    private bool firstPoll = true;
+    private List<Conversation> shown = [];
+    private DateTime nextContactsTry = DateTime.MinValue;
+    private string contactsNote = "";
+    private Windows.Devices.Enumeration.DeviceWatcher? usbWatcher;
+    private bool usbReady;
+
+    private readonly TextBox search, compose;
+    private readonly IconButton newText, menuButton, darkToggle, backupButton, searchAllButton, pinsAllButton, autoReplyTop, templatesTop, scheduledTop, appearanceTop, csvTop;
+    private readonly ToolStripStatusLabel autoStatus, licenseStatus;
+    private Licensing licensing;
+    private CancellationTokenSource? backingUp;
+    private readonly CaptionButton[] captionButtons;
+    private readonly ListBox convList;
+    private readonly Label noResults;
+    private readonly System.Windows.Forms.Timer searchTimer, backupTimer, cloudTimer;
+    private readonly Label header;
+    private readonly ChatView chat;
+    private readonly IconButton send, micButton, saveContact, scheduleButton;
+    private readonly System.Windows.Forms.Timer micPulse, scheduleTimer;
+    private bool listening, micPhase;
+    private DateTime micLastChange;
+    private readonly HashSet<string> sendingScheduled = [];
+    private readonly IconButton templatesButton, pinsButton, exportButton, csvButton, findButton;
+    private readonly ContextMenuStrip pinsMenu;
+    private List<PinnedMessage> pinnedHere = [];
+    private readonly Panel findBar;
+    private readonly TextBox findBox;
+    private readonly Label findCount;
+    private readonly IconButton findOlder, findNewer, findClose;
+    private readonly System.Windows.Forms.Timer findTimer;
+
+    private readonly Dictionary<string, string> drafts = [];
+    private readonly System.Windows.Forms.Timer draftTimer;
+    private bool loadingDraft;
+    private bool draftsDirty;
+    private Conversation? draftOwner;
+    private List<ChatMessage>? findMatches;
+    private int findAt;
+    private readonly IconButton emoji;
+    private readonly ToolStripStatusLabel historyStatus, phoneStatus, quietStatus;
+    private readonly System.Windows.Forms.Timer quietTimer;
+    private readonly NotifyIcon tray;
+    private Font titleFont, bodyFont, smallBold;
+
+    private readonly Panel top, bottom, left, right, brand;
+    private readonly SearchPill searchPill;
+    private readonly RoundBox findFrame, composeBox;
+    private readonly PictureBox brandIcon;
+    private readonly Label brandName;
+    private readonly SplitContainer split;
+    private readonly StatusStrip status;
+    private readonly List<Panel> lines = [], gaps = [];
+    private readonly ToolTip toggleTip;
+    private FormWindowState lastWindowState;
+    private bool layoutRestored;
+    private int preferredList;
+    private bool fitting;
+    private const int IconSize = 38;
+    private int composeWidth;
+    private readonly TwoToneMenuRenderer twoTone = new();
+    private TrialEndedWindow? trialEnded;
+    private bool licenseBalloon;
+    private readonly List<(Conversation convo, string last)> autoReplyTo = [];
+    private TimeSpan clockShift;
+    private bool pendingBackupOffer;
+    private DateTime lastBackupOffer;
+    private bool suggestOnce;
+    private int backupPercent;
+    private BackupWindow? backupWindow;
+    private DateTime lastActivity = DateTime.UtcNow;
+    private int polls, pollErrors, failsInRow;
+    private double pollTotalMs, pollMaxMs;
+    private StatusLights.Light? shownLight;
+    private string? lastPhoneText;
+    private (int level, bool outlet)? battery;
+    private readonly System.Windows.Forms.Timer batteryTimer;
+    private bool menuDot;
+    private PinnedWindow? tourPinned;
+    private bool tourOpenedBackup;
+    private ReplyPopup? tourPopup;
+    private Bitmap? listPin, mutedIcon;
+    private bool listPinDark;
+    private (Conversation convo, string text) searchJumped;
+    private const string NumberGap = "      ";
+    private int shownStart, shownEnd;
+    private const int LoadMore = 500;
+    private ArchiveSearchWindow? archive;
+    private bool cloudBusy;
+    private bool tourPopupWanted;
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern void keybd_event(byte vk, byte scan, uint flags, nuint extra);
+
+    private void PlaceCaptionButtons()
+    {
+        var w = LogicalToDeviceUnits(46);
+        var h = LogicalToDeviceUnits(32);
+        for (var i = 0; i < captionButtons.Length; i++)
+            captionButtons[i].Bounds = new Rectangle(brand.Width - (captionButtons.Length - i) * w, 0, w, h);
+        brand.Padding = new Padding(brand.Padding.Left, brand.Padding.Top,
+            captionButtons.Length * w + LogicalToDeviceUnits(10), brand.Padding.Bottom);
+    }
+
+    protected override void WndProc(ref Message m)
+    {
+        if (m.Msg == 0x83 && m.WParam != nint.Zero)
+        {
+            CustomFrame.CalcSize(ref m, base.WndProc);
+            return;
+        }
+        base.WndProc(ref m);
+        if (m.Msg == 0x84 && m.Result == 1) m.Result = CustomFrame.HitTest(this, brand, m.LParam);
+    }
+}

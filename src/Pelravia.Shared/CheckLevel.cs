@@ -1,0 +1,3 @@
+namespace Pelravia.Shared;
+
+public enum CheckLevel { Ok, Info, Warning, Problem }

@@ -1,0 +1,5 @@
+using Shared = Pelravia.Shared;
+
+namespace Pelravia;
+
+enum CheckState { Ok, Action, Problem, Working }

@@ -1,0 +1,9 @@
+namespace Pelravia;
+
+enum LicenseKind
+{
+	Trial,
+	TrialEnded,
+	Licensed,
+	CheckNeeded,
+}

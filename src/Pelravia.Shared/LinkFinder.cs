@@ -1,0 +1,3 @@
+namespace Pelravia;
+
+enum LinkKind { Url, Email, Phone, Address, Date }

@@ -1,0 +1,5 @@
+namespace Pelravia;
+
+internal sealed partial class MainForm : Form
+{
+}

@@ -1,0 +1,3 @@
+namespace Pelravia;
+
+internal sealed record CheckResult(CheckState State, string Message);
