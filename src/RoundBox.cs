@@ -41,9 +41,8 @@ internal sealed class RoundBox : Panel
             Math.Max(20, Width - Padding.Horizontal), box.Height);
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         Padding = Inner();
         PlaceBox();
     }

@@ -70,7 +70,7 @@ sealed partial class Spelling : NativeWindow
                 {
                     if (e.CorrectiveAction != 0)   // a genuine miss
                         found.Add(((int)e.StartIndex, (int)e.Length));
-                    Marshal.ReleaseComObject(e);
+                    if (Marshal.IsComObject(e)) Marshal.ReleaseComObject(e);
                 }
                 Marshal.ReleaseComObject(errs);
             }
@@ -129,7 +129,7 @@ sealed partial class Spelling : NativeWindow
                     list.Add(one[0]!);
             }
             finally { Marshal.FreeCoTaskMem(fetched); }
-            Marshal.ReleaseComObject(strings);
+            if (Marshal.IsComObject(strings)) Marshal.ReleaseComObject(strings);
         }
         catch (Exception ex) { Program.Log($"spelling: suggestions failed ({ex.GetType().Name})"); }
         return list;

@@ -186,7 +186,7 @@ public static class HistoryLoader
                             h.EmptyWithBlob++;
                             var blob = (byte[])r.GetValue(4);
                             var at = blob.AsSpan().IndexOf("NSString"u8);
-                            var shape = at < 0 ? "no NSString" : Convert.ToHexString(blob.AsSpan(at + 8, Math.Min(6, blob.Length - at - 8)));
+                            var shape = at < 0 ? "no NSString" : Convert.ToHexString(blob.AsSpan(at + 8, Math.Min(6, blob.Length - at - 8)).ToArray());
                             h.EmptyBlobShapes[shape] = h.EmptyBlobShapes.GetValueOrDefault(shape) + 1;
                         }
                         return;

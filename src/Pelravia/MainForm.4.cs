@@ -1,5 +1,0 @@
-namespace Pelravia;
-
-internal sealed partial class MainForm : Form
-{
-}
