@@ -251,7 +251,7 @@ internal sealed partial class MainForm
 			}
 			aud.cloudTimer.Tick += axm;
 			aud.cloudTimer.Start();
-			await aud.RunTestHooksAsync();
+			await aud.StartupAsync();
 		}
 
 		internal async void axl(object? sender, System.EventArgs e)
@@ -263,9 +263,8 @@ internal sealed partial class MainForm
 		{
 			if (!aud.exiting)
 			{
-				await aud.CheckCloudAsync();
-				await aud.PushBackupAsync();
-				await aud.PullBackupAsync();
+				await aud.DailyCloudBackupAsync();
+				await aud.CheckForNewBackupAsync();
 			}
 		}
 

@@ -11,7 +11,7 @@ internal sealed partial class MainForm : Form {
                 conv is null || conv.IsGroup ? "" : conv.Title);
         }).ToList();
     }, it => { if (it.Conv != null && it.Message != null) OpenAt(it.Conv!, it.Message!); },
-        it => Unpin(it), unpin: true);
+        it => Unpin(it), allConversations: true);
 
     /// <summary>Removes one pin and refreshes what's showing.</summary>
     private void Unpin(PinnedWindow.Item it) {
@@ -315,7 +315,7 @@ internal sealed partial class MainForm : Form {
         };
         if (save.ShowDialog(this) == DialogResult.OK)
             await SaveCsvAsync(history.Conversations.OrderByDescending(x => x.LastTime).ToList(),
-                w.From, w.To, save.FileName, intoFolder: false);
+                w.From, w.To, save.FileName, openAfter: false);
     }
 
     /// <summary>Scheduled texts: the queue, and editing or deleting what's waiting.</summary>

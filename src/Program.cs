@@ -176,8 +176,8 @@ internal sealed partial class MainForm : Form
 
     private void ApplyIcons()
     {
-        su(newText, "new", IconSize);
-        su(menuButton, "menu", IconSize);
+        RestyleIconButton(newText, "new", IconSize);
+        RestyleIconButton(menuButton, "menu", IconSize);
         if (menuDot && menuButton.Image is { } mb)
         {
             using var g = Graphics.FromImage(mb);
@@ -188,11 +188,11 @@ internal sealed partial class MainForm : Form
             using var ring = new Pen(Color.White, Math.Max(1.2f, mb.Width / 22f));
             g.DrawEllipse(ring, dot);
         }
-        su(darkToggle, Theme.Dark ? "sun" : "moon", IconSize);
-        su(backupButton, "backup", IconSize);
-        su(searchAllButton, "searchall", IconSize);
-        su(pinsAllButton, "pinsearch", IconSize);
-        su(autoReplyTop, "autoreply", IconSize);
+        RestyleIconButton(darkToggle, Theme.Dark ? "sun" : "moon", IconSize);
+        RestyleIconButton(backupButton, "backup", IconSize);
+        RestyleIconButton(searchAllButton, "searchall", IconSize);
+        RestyleIconButton(pinsAllButton, "pinsearch", IconSize);
+        RestyleIconButton(autoReplyTop, "autoreply", IconSize);
         if (state.AutoReply.Active && autoReplyTop.Image is { } ar)
         {
             using var g = Graphics.FromImage(ar);
@@ -205,24 +205,24 @@ internal sealed partial class MainForm : Form
         }
         toggleTip.SetToolTip(autoReplyTop, state.AutoReply.Active
             ? "Auto-reply: " + state.AutoReply.Describe() : "Auto-reply while you're away");
-        su(templatesTop, "template", IconSize);
-        su(scheduledTop, "clock", IconSize);
-        su(appearanceTop, "palette", IconSize);
-        su(csvTop, "csv", IconSize);
+        RestyleIconButton(templatesTop, "template", IconSize);
+        RestyleIconButton(scheduledTop, "clock", IconSize);
+        RestyleIconButton(appearanceTop, "palette", IconSize);
+        RestyleIconButton(csvTop, "csv", IconSize);
         Image? oldBrand = brandIcon.Image;
         brandIcon.Image = AppIcon.Draw(st(42));
         oldBrand?.Dispose();
-        su(micButton, "mic", IconSize);
+        RestyleIconButton(micButton, "mic", IconSize);
         SetMicIcon(listening ? "miclive" : "mic");
-        su(templatesButton, "template", IconSize);
-        su(emoji, "emoji", IconSize);
-        su(scheduleButton, "clock", IconSize);
-        su(send, "send", IconSize, "Send");
-        su(findButton, "search", IconSize);
-        su(exportButton, "print", IconSize);
-        su(csvButton, "csv", IconSize);
-        su(pinsButton, "pin", IconSize);
-        su(saveContact, "contact", IconSize, "Save Contact");
+        RestyleIconButton(templatesButton, "template", IconSize);
+        RestyleIconButton(emoji, "emoji", IconSize);
+        RestyleIconButton(scheduleButton, "clock", IconSize);
+        RestyleIconButton(send, "send", IconSize, "Send");
+        RestyleIconButton(findButton, "search", IconSize);
+        RestyleIconButton(exportButton, "print", IconSize);
+        RestyleIconButton(csvButton, "csv", IconSize);
+        RestyleIconButton(pinsButton, "pin", IconSize);
+        RestyleIconButton(saveContact, "contact", IconSize, "Save Contact");
         foreach (IconButton b in new[] { findButton, exportButton, csvButton, pinsButton, saveContact })
             b.Height = st(46);
         brand.Height = st(62);
@@ -321,7 +321,7 @@ internal sealed partial class MainForm : Form
         m.Items.Add(batteryMenu);
         m.Items.Add("Backup…", null, (_, _) => ShowBackupSettings());
         m.Items.Add(new ToolStripSeparator());
-        m.Items.Add("Tour Pelravia", null, (_, _) => BeginInvoke(new Action(StartTour)));
+        m.Items.Add("Tour Pelravia", null, (_, _) => BeginInvoke(new Action(() => StartTour())));
         m.Items.Add("Keyboard shortcuts", null, (_, _) => BeginInvoke(new Action(ShowShortcuts)));
         m.Items.Add("License…", null, (_, _) => BeginInvoke(new Action(() => ShowLicense(null))));
         m.Items.Add("Send Feedback", null, (_, _) => SendFeedback());

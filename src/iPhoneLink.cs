@@ -306,15 +306,14 @@ internal sealed class DemoLink : IPhoneLink
                 g.FillRectangle(Brushes.Red, 0, 0, 200, 200);
                 g.FillRectangle(Brushes.RoyalBlue, 200, 0, 200, 200);
             }
-            // PropertyItem has no public constructor, so make an empty one and fill it in
-            var item = (System.Drawing.Imaging.PropertyItem)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(System.Drawing.Imaging.PropertyItem));
-            item.Id = 0x0112;
-            item.Type = 3;
-            item.Len = 2;
-            item.Value = [6, 0];
-            pic.SetPropertyItem(item);
             pic.Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
         }
+        // libgdiplus can't set a property on a new bitmap, so the Exif segment (one IFD entry,
+        // Orientation = 6) goes in right after the JPEG's start marker
+        var bytes = File.ReadAllBytes(jpg);
+        byte[] exif = [0xFF, 0xE1, 0, 34, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0, (byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8,
+            0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0];
+        File.WriteAllBytes(jpg, [.. bytes[..2], .. exif, .. bytes[2..]]);
         return (png, jpg);
     }
 

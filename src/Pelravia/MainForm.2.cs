@@ -134,7 +134,7 @@ internal sealed partial class MainForm : Form
         search.Text = "";
         current = conv;
         RefreshList();
-        ShowConversation(conv, select: true);
+        ShowConversation(conv, focusCompose: true);
     }
 
     async Task ExportAsync(Conversation c, bool csvOnly = false)

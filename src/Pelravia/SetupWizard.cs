@@ -431,7 +431,7 @@ internal sealed class SetupWizard : Form
         SetStatus(new CheckResult(CheckState.Working, "Pairing with " + phone.Name + "…"));
         try
         {
-            var error = await probe.PairAsync(phone, pin => Invoke(() => AskPin(pin)));
+            var error = await probe.PairAsync(phone, pin => (Task<bool>)Invoke(() => AskPin(pin)));
             pinPanel.Visible = false;
             if (error != null) { SetStatus(new CheckResult(CheckState.Problem, error)); return; }
             phones.Visible = false;

@@ -112,7 +112,7 @@ internal sealed partial class MainForm : Form
         Sounds.Play(setting);
     }
 
-    private sealed record Entry(Conversation Conv, ChatMessage Match);
+    private sealed record Entry(Conversation Conv, ChatMessage? Match);
 
     internal static void CopyText(string s)
     {

@@ -422,17 +422,6 @@ sealed partial class MainForm : Form
         if (polls % 100 == 0)
             Program.Log($"checks: {polls}, average {pollTotalMs / polls:F0} ms, slowest {pollMaxMs:F0} ms, connection errors {pollErrors}");
     }
-    async Task RefreshBatteryAsync()
-    {
-        IPhoneLink? l = link;
-        if (l is null || demo) return;
-        try
-        {
-            var b = await l.BatteryAsync();
-            if (ReferenceEquals(link, l) && b is { } v && v != battery) { battery = b; if (lastPhoneText is not null) SetPhone(lastPhoneText); }
-        }
-        catch { }
-    }
     void SetPhone(string text)
     {
         if (IsDisposed) return;

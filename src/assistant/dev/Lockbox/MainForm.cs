@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
             StartPosition = FormStartPosition.CenterScreen;
     }
 
-    public MainForm BuildControls()
+    private MainForm BuildControls(eg on)
     {
         SuspendLayout();
 
@@ -38,20 +38,21 @@ internal sealed partial class MainForm : Form
         var templateMenu = new ContextMenuStrip();
         templateMenu.Opening += (_, _) => FillTemplateMenu(templateMenu);
         templatesButton.Click += (_, _) => templateMenu.Show(templatesButton, new Point(0, 0), ToolStripDropDownDirection.AboveRight);
+        templatesTop.Click += (_, _) => templateMenu.Show(templatesTop, new Point(0, templatesTop.Height));
 
         var trayMenu = new ContextMenuStrip();
         trayMenu.Opening += (_, _) =>
         {
             trayMenu.Items.Clear();
-            trayMenu.Items.Add("Open Pelravia", null, ShowSetupItem);
-            trayMenu.Items.Add("Setup…", null, ShowSetupItem);
+            trayMenu.Items.Add("Open Pelravia", null, on.axb);
+            trayMenu.Items.Add("Setup…", null, on.axc);
             trayMenu.Items.Add(StartWithWindowsItem());
             if (licensing!.Status.Kind != LicenseKind.Licensed)
-                trayMenu.Items.Add("Enter license key…", null, (_, _) => ShowLicense(null));
+                trayMenu.Items.Add("Enter license key…", null, on.axd);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add("Exit", null, (_, _) => { ConfirmingExit = true; Close(); });
+            trayMenu.Items.Add("Exit", null, on.axe);
         };
-        trayIcon.ContextMenuStrip = trayMenu;
+        tray.ContextMenuStrip = trayMenu;
 
         var messageMenu = new ContextMenuStrip();
         messageMenu.Opening += (_, e) =>
@@ -109,45 +110,6 @@ internal sealed partial class MainForm : Form
         return this;
     }
 
-    void FillMainMenu(ContextMenuStrip menu)
-    {
-        menu.Items.Clear();
-        menu.Items.Add("Details && Fixes…", null, async (_, _) => await DailyCloudBackupAsync());
-        var moreItems = (ToolStripMenuItem)menu.Items.Add("More options");
-        moreItems.DropDownItems.Add("Check for the latest version…", null, async (_, _) => await CheckForNewBackupAsync());
-        moreItems.DropDownItems.Add("Check the Bluetooth here", null, (_, _) => ShowBluetoothCheck());
-        moreItems.DropDownItems.Add("Check for new contacts", null, (_, _) => NewContacts.ShowFlow(this));
-        moreItems.DropDownItems.Add("Monitor notifications …", null, (_, _) => ShowNotifierDiagnostics());
-        moreItems.DropDownItems.Add("Add 2 minutes to a group", null, (_, _) => CountTwoMinutes(examples: true));
-        ((ToolStripMenuItem)moreItems.DropDownItems.Add("Show notifications as banners (default is below)", null,
-            (_, _) => SetHeadsUp(!state.HeadsUp))).Checked = state.HeadsUp;
-
-        moreItems.DropDownItems.Add("Set up backup for other users of this computer",
-            null, (_, _) => OfferOtherUsersMenu());
-        moreItems.DropDownItems.Add("Send to a phone that's not listed here", null, (_, _) => CustomDestination());
-
-        moreItems.DropDownItems.Add("Import from a .txt file", null, (_, _) => ImportText());
-        moreItems.DropDownItems.Add("Export as a .txt file", null, (_, _) => ExportText());
-
-        moreItems.DropDownItems.Add("Set a quiet time …", null, (_, _) => ShowQuietHours());
-        menu.Items.Add("Compose and send a new text …", null, (_, _) => NewMessage());
-
-        menu.Items.Add("Export a conversation as a .txt file", null, (_, _) => ExportText());
-        menu.Items.Add("Send this to a contact", null, (_, _) => CopyToTray(compose.Text));
-        menu.Items.Add("Copy to my other computers",null, (_, _) => CopyToTray(compose.Text));
-        menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add(StartScanningMenuItem());
-        menu.Items.Add("Copy the phone # and the signature", null, (_, _) => CopyToTray(state.PhoneNumber + "\n" + state.RelayAddress));
-        menu.Items.Add("Copy everyone's phone#", null, (_, _) => CopyAllNumbers());
-        menu.Items.Add("Copy the date and time", null, (_, _) => CopyDateTime());
-        menu.Items.Add(StartWithWindowsItem());
-        menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Check the mic", null, (_, _) => ListenSwitch());
-        menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Close this window (Pelravia still runs)", null, (_, _) => Hide());
-        menu.Items.Add("Exit", null, (_, _) => { ConfirmingExit = true; Close(); });
-    }
-
     void WatchForIphone(DeviceWatcher watcher)
     {
         var enabledNow = new Dictionary<string, bool>();
@@ -181,13 +143,13 @@ internal sealed partial class MainForm : Form
 
     void ShowPins(Conversation c)
     {
-        pinnedHere = state.PinnedMessages.Where(p => p.Key == c.Key).ToList();
-        pinMenu.Items.Clear();
+        pinnedHere = PinnedMessages.Load().Where(p => p.Key == c.Key).ToList();
+        pinsMenu.Items.Clear();
         foreach (var pin in pinnedHere)
         {
             var m = chat.Messages.FirstOrDefault(x => PinnedMessages.Matches(pin, x));
             if (m == null) continue;
-            pinMenu.Items.Add(m.Text, null, (_, _) => JumpTo(m));
+            pinsMenu.Items.Add(m.Text, null, (_, _) => JumpTo(m));
         }
     }
 
@@ -203,13 +165,13 @@ internal sealed partial class MainForm : Form
         if (link.Kind == LinkKind.Phone)
         {
             menu.Items.Add("Text this number", null, (_, _) => TextNumber(link.Value));
-            menu.Items.Add("Copy", null, (_, _) => CopyToClipboard(shown));
+            menu.Items.Add("Copy", null, (_, _) => CopyText(shown));
         }
         else if (link.Kind == LinkKind.Address)
         {
             menu.Items.Add("Open in Google Maps", null,
                 (_, _) => Open("https://www.google.com/maps/search/?api=1&query=" + Uri.EscapeDataString(link.Value)));
-            menu.Items.Add("Copy", null, (_, _) => CopyToClipboard(shown));
+            menu.Items.Add("Copy", null, (_, _) => CopyText(shown));
         }
         else
         {
@@ -240,7 +202,7 @@ internal sealed partial class MainForm : Form
                 SaveIcs(link, eventTitle);
             };
             menu.Items.Add(add);
-            menu.Items.Add("Copy", null, (_, _) => CopyToClipboard(shown));
+            menu.Items.Add("Copy", null, (_, _) => CopyText(shown));
         }
         menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         menu.Show(Cursor.Position);
@@ -248,9 +210,9 @@ internal sealed partial class MainForm : Form
 
     internal void Testing(string which, string title)
     {
-        var conv = state.Conversations.FirstOrDefault(c => c.Title == title)
-                   ?? state.Conversations.FirstOrDefault(c => state.Pinned.Contains(c.Key));
-        if (conv != null) OpenConversation(conv);
+        var conv = history.Conversations.FirstOrDefault(c => c.Title == title)
+                   ?? history.Conversations.FirstOrDefault(c => state.Pinned.Contains(c.Key));
+        if (conv != null) ShowConversation(conv);
 
         var tests = new Dictionary<string, Action>
         {
@@ -272,12 +234,7 @@ internal sealed partial class MainForm : Form
             ["export"] = async () => await ExportAllCsvAsync(),
             ["rects"] = () =>
             {
-                header.Paint += (_, e) =>
-                {
-                    using var pen = new Pen(Color.Red);
-                    foreach (var r in new[] { NameRect(), NumberRect() })
-                        e.Graphics.DrawRectangle(pen, r.X, r.Y, r.Width - 1, r.Height - 1);
-                };
+                header.Paint += TestNumberPaint;
                 header.Invalidate();
             },
             ["exit"] = () => Program.Log("exit test: answered " + (ConfirmExit() ? "Exit" : "Keep running")),
@@ -314,5 +271,12 @@ internal sealed partial class MainForm : Form
             },
         };
         if (tests.TryGetValue(which, out var test)) test();
+    }
+
+    void TestNumberPaint(object? sender, PaintEventArgs e)
+    {
+        using var pen = new Pen(Color.Red);
+        foreach (var r in new[] { NameRect(), NumberRect() })
+            e.Graphics.DrawRectangle(pen, r.X, r.Y, r.Width - 1, r.Height - 1);
     }
 }

@@ -8,7 +8,7 @@ internal sealed partial class MainForm : Form
     {
         if (current == null && shown.Count > 0) convList.SelectedIndex = 0;
 
-        return Tour.Run(this,
+        return Tour.Run(this, [
             new TourStep(() => null, "Welcome to Pelravia",
                 "A quick look at what's where. Use Next and Back (or the arrow keys); Close ends the tour any time."),
             new TourStep(() => convList, "Your conversations",
@@ -19,64 +19,64 @@ internal sealed partial class MainForm : Form
                 "without a pop-up or a sound; a bell with a slash shows in the list."),
             new TourStep(() => search, "Name Search",
                 "Type a name or a number to find a conversation (words from a text work too)."),
-            new TourStep(() => top, "New text",
+            new TourStep(() => newText, "New text",
                 "Start a text to anyone: type a name or number and pick from your contacts."),
             new TourStep(() => header, "This conversation",
                 "The name and number: point at them and click to copy. On the right: pinned messages, save as a CSV " +
                 "spreadsheet, print (or save as PDF), and find in this conversation (Ctrl+F)."),
-            new TourStep(() => pinButton, "Pinned messages",
+            new TourStep(() => pinsButton, "Pinned messages",
                 "Right-click any message, yours or theirs, and choose Pin message to keep it handy: an address, a code, a " +
                 "flight time. This button lists them; click one to jump to it."),
-            new TourStep(() => bubbles, "Links, numbers and dates",
+            new TourStep(() => chat, "Links, numbers and dates",
                 "Web links, phone numbers, emails, street addresses and dates in texts are underlined: click to open a " +
                 "link, text the number, open a map, or add the date to your calendar."),
-            new TourStep(() => bubbles, "Copy codes in one click",
+            new TourStep(() => chat, "Copy codes in one click",
                 "A text with a one-time code (\"Your verification code is 482913\") gets a Copy code button on its pop-up, " +
                 "and in the menu when you right-click it. The clipboard clears itself after 90 seconds."),
-            new TourStep(() => exportButton, "Save as CSV",
+            new TourStep(() => csvButton, "Save as CSV",
                 "This conversation, or a date range of it, as a spreadsheet for Excel or Google Sheets."),
-            new TourStep(() => printButton, "Print",
+            new TourStep(() => exportButton, "Print",
                 "Print this conversation with its photos, or save it as a PDF. You see a preview first and can pick which pages."),
             new TourStep(() => findButton, "Find in this conversation",
                 "Find words in this conversation (Ctrl+F). The arrows step through every match, older and newer; Esc closes it."),
-            new TourStep(() => bubbles, "Messages",
+            new TourStep(() => chat, "Messages",
                 "Scroll up for older texts. Right-click a message to react, pin it, copy it, or delete it in Pelravia. " +
                 "Click a photo to open it."),
             new TourStep(() => composeBox, "Write a text",
                 "Type your text here. It grows as you type; Shift+Enter starts a new line. Misspelled words get a red " +
                 "squiggle: right-click one for suggestions. What you type is kept as a draft if you switch conversations."),
-            new TourStep(() => speakButton, "Speak your text",
+            new TourStep(() => micButton, "Speak your text",
                 "Click the mic and talk: Windows voice typing writes your words into the box. Click it again or press Esc " +
                 "to stop. Nothing is sent until you press Send."),
-            new TourStep(() => templateButton, "Templates",
+            new TourStep(() => templatesButton, "Templates",
                 "Insert a saved text, like \"On my way\" or your address, with one click."),
             new TourStep(() => emoji, "Emoji",
                 "Pick an emoji to add to your text (or press the Windows key and the period key)."),
-            new TourStep(() => scheduleBox, "Send later",
+            new TourStep(() => scheduleButton, "Send later",
                 "Pick a date and time; Pelravia sends the text then, as long as this PC is on and the iPhone is connected."),
             new TourStep(() => send, "Send",
                 "Sends the text from your iPhone's number. Pressing Enter does the same."),
-            new TourStep(() => findAllButton, "Search all messages",
+            new TourStep(() => searchAllButton, "Search all messages",
                 "Every text in every conversation, back to your oldest backup (Ctrl+Shift+A)."),
-            new TourStep(() => pinnedAllButton, "All pinned messages",
+            new TourStep(() => pinsAllButton, "All pinned messages",
                 "Every message you've pinned, from all your conversations, in one list you can scroll or search. Click " +
                 "one to open it."),
-            new TourStep(() => findAllBox, "Search your pinned messages",
+            new TourStep(TourPinDialog, "Search your pinned messages",
                 "Type in the box to find a pinned message: words from it, a name, or \"you\" for your own. Double-click " +
                 "one (or Go to message) to open it in its conversation; Unpin takes it off the list.",
-                () => FindAll.Search("book a table", Messaging.Direction.Outgoing, onlyPinned: true),
-                () => FindAll.Search("")),
-            new TourStep(() => templateButton, "Templates",
+                tourShowPinDialog,
+                tourHidePinDialog),
+            new TourStep(() => templatesTop, "Templates",
                 "Save texts you send often and insert them with one click."),
-            new TourStep(() => scheduleButton, "Scheduled texts",
+            new TourStep(() => scheduledTop, "Scheduled texts",
                 "Texts waiting to go out later: change, send now or cancel them."),
-            new TourStep(() => themeButton, "Appearance",
+            new TourStep(() => appearanceTop, "Appearance",
                 "Light or dark, the background color, text size and font."),
-            new TourStep(() => autoReplyButton, "Auto-reply while you're away",
+            new TourStep(() => autoReplyTop, "Auto-reply while you're away",
                 "Pick a message and how long; everyone who texts gets it once. Never to group chats, short codes or " +
                 "verification texts. It only works while this PC is on and the iPhone is connected; a green dot and " +
                 "\"Auto-reply on\" show it's working."),
-            new TourStep(() => backupAllButton, "Export to CSV",
+            new TourStep(() => csvTop, "Export to CSV",
                 "All your texts, or a date range, as a spreadsheet for Excel or Google Sheets."),
             new TourStep(() => backupButton, "Back up now",
                 "Back up the iPhone over the USB cable: brings in texts sent from the iPhone and photos, and removes " +
@@ -84,22 +84,22 @@ internal sealed partial class MainForm : Form
             new TourStep(() => backupButton, "The Backup window",
                 "Plug the iPhone into this PC with its cable and click Back up now. The bar shows how far along it is " +
                 "and about how long is left. Unlock the iPhone and tap Trust if it asks.",
-                ShowBackupWindow,
+                tourOpenBackup,
                 () => { if (licenseBalloon) tray.ShowBalloonTip(0); }),
-            new TourStep(() => toggleDark, "Dark mode",
+            new TourStep(() => darkToggle, "Dark mode",
                 "Switch between light and dark with one click."),
             new TourStep(() => menuButton, "Menu",
                 "Setup, the Bluetooth connection, Start with Windows, sounds, the tray pop-up, quiet hours and backup " +
                 "settings. A red dot here means the iPhone isn't connected."),
-            new TourStep(() => bottom, "Status",
+            new TourStep(() => status, "Status",
                 "Left: where your history comes from. Right: the iPhone's Bluetooth connection (green is connected), " +
                 "and its battery while it's plugged into this PC."),
-            new TourStep(() => bottom, "Reply pop-up",
+            new TourStep(TourPopup, "Reply pop-up",
                 "A new text pops up in the corner of the screen, even when Pelravia is closed to the tray. Click the box, " +
                 "type a reply and press Enter; Templates and Emoji work here too, and the arrow at the top makes it " +
                 "bigger. Menu > Tray notification turns it on or off and sets how long it stays.",
                 ShowTourPopup, HideTourPopup),
-            new TourStep(() => popupReplyBox, "Speak a reply",
+            new TourStep(TourPopupMic, "Speak a reply",
                 "The mic works here too: click it and say your reply, and Windows voice typing writes it into the box. " +
                 "Click it again or press Esc to stop, then press Enter or Send.",
                 ShowTourPopup, HideTourPopup),
@@ -112,7 +112,7 @@ internal sealed partial class MainForm : Form
                 "Ctrl+P print. Menu > Keyboard shortcuts (or F1) lists them all."),
             new TourStep(() => null, "Near the clock",
                 "Closing the window keeps Pelravia running in the tray, near the clock, so new texts still pop up. " +
-                "Right-click its icon there to exit. That's the tour!"));
+                "Right-click its icon there to exit. That's the tour!")]);
     }
 
     private ToolStripMenuItem SoundMenu()
