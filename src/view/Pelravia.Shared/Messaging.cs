@@ -33,7 +33,7 @@ public sealed class MapClient : IAsyncDisposable
     // Finds a paired phone offering MAP and connects to it.
     public static async Task<MapClient> ConnectAsync()
     {
-        var devices = await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelectorFromPairingState(paired: true));
+        var devices = await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelectorFromPairingState(pairingState: true));
         string? why = null;
         foreach (var info in devices)
         {

@@ -1,0 +1,19 @@
+// Stand-in for Windows' Radio (WinRT, Windows.Devices.Radios): the Bluetooth stand-ins (Bluetooth.cs) are
+// one Bluetooth radio, switched on.
+namespace Windows.Devices.Radios;
+
+public enum RadioKind { Other = 0, WiFi = 1, MobileBroadband = 2, Bluetooth = 3, FM = 4 }
+
+public enum RadioState { Unknown = 0, On = 1, Off = 2, Disabled = 3 }
+
+public sealed class Radio
+{
+    private Radio(RadioKind kind, RadioState state) => (Kind, State) = (kind, state);
+
+    public RadioKind Kind { get; }
+
+    public RadioState State { get; }
+
+    public static Task<IReadOnlyList<Radio>> GetRadiosAsync() =>
+        Task.FromResult<IReadOnlyList<Radio>>([new Radio(RadioKind.Bluetooth, RadioState.On)]);
+}
