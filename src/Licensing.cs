@@ -21,10 +21,16 @@ internal sealed class Licensing {
         server = new PolarServer(PolarServer.CreateHttpClient(), Guid.Parse("00000000-0000-0000-0000-000000000000"), granting);
     }
 
+    /// <summary>A fixed status (for screenshots) may only restrict: it never sends where the real one can't.</summary>
     public LicenseStatus Status {
         get {
-            if (fixedStatus is not null)
-                return fixedStatus;
+            var real = StoredStatus();
+            return fixedStatus is { Kind: not LicenseKind.Licensed } f && (!f.CanSend || real.CanSend) ? f : real;
+        }
+    }
+
+    private LicenseStatus StoredStatus() {
+        {
             var now = DateTimeOffset.UtcNow;
             var stored = storage.Load();
             if (stored is not null) {

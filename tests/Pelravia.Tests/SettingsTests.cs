@@ -1,0 +1,75 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+using Pelravia.Shared;
+
+namespace Pelravia.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void Start_with_Windows_writes_the_hidden_run_entry_and_removes_it()
+    {
+        Assert.StartsWith(Path.GetTempPath(), Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/");
+        string? Entry()
+        {
+            using var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            return run?.GetValue("Pelravia") as string;
+        }
+
+        Startup.Enabled = true;
+        Assert.True(Startup.Enabled);
+        Assert.Equal("\"" + Application.ExecutablePath + "\" --hidden", Entry());
+        Startup.Enabled = false;
+        Assert.False(Startup.Enabled);
+        Assert.Null(Entry());
+    }
+
+    [Fact]
+    public void Spelling_squiggles_both_misses_and_right_click_suggests_the_word_meant()
+    {
+        using var form = new Form { ClientSize = new Size(400, 120) };
+        var box = new TextBox { Multiline = true, Dock = DockStyle.Fill, Text = "I wrote a tset with two misteaks in it" };
+        form.Controls.Add(box);
+        form.Show();
+        Assert.True(Spelling.Attach(box));
+        Assert.Equal(2, Spelling.ErrorCount(box));
+
+        Cursor.Position = box.PointToScreen(box.GetPositionFromCharIndex(box.Text.IndexOf("tset") + 1));
+        box.ContextMenuStrip!.Show(box, Point.Empty);
+        Assert.Equal("test", box.ContextMenuStrip.Items[0].Text);
+        box.ContextMenuStrip.Close();
+    }
+
+    /// <summary>The check against the iPhone stand-in at an address; null: no iPhone paired.</summary>
+    static async Task<List<CheckLine>> CheckWithIphoneAt(string? address)
+    {
+        var before = Environment.GetEnvironmentVariable("PELRAVIA_IPHONE");
+        Environment.SetEnvironmentVariable("PELRAVIA_IPHONE", address);
+        try { return await BluetoothCheck.RunAsync(_ => { }, "iPhone: not connected, retrying", 8); }
+        finally { Environment.SetEnvironmentVariable("PELRAVIA_IPHONE", before); }
+    }
+
+    [Fact]
+    public async Task Bluetooth_check_with_no_iPhone_paired_says_how_to_pair_it()
+    {
+        var lines = await CheckWithIphoneAt(null);
+        Assert.Equal([("radio", CheckLevel.Ok), ("paired", CheckLevel.Problem)], lines.Select(l => (l.Code, l.Level)));
+        Assert.Equal("ms-settings:bluetooth", lines[1].FixUri);
+        Assert.Equal("OK: Bluetooth is on. This PC's Bluetooth adapter is working." + Environment.NewLine
+            + "Problem: No iPhone is paired. Nothing is paired with this PC. Pair the iPhone with Menu > Set up…, or in Windows' Bluetooth settings. (Open Bluetooth settings)",
+            BluetoothCheck.Summary(lines));
+    }
+
+    [Fact]
+    public async Task Bluetooth_check_with_the_paired_iPhone_out_of_reach_says_messages_cant_be_reached()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var lines = await CheckWithIphoneAt($"{IPAddress.Loopback}:{port}");
+        Assert.Equal([("radio", CheckLevel.Ok), ("paired", CheckLevel.Ok), ("map", CheckLevel.Problem)], lines.Select(l => (l.Code, l.Level)));
+        Assert.StartsWith("Can't reach the iPhone's messages", lines[2].Detail);
+    }
+}
