@@ -44,7 +44,7 @@ static class Exporter
             if (File.Exists(pdfPath)) File.Delete(pdfPath);
             var info = new ProcessStartInfo(edge) { UseShellExecute = false, CreateNoWindow = true };
             foreach (var a in new[] { "--headless", "--disable-gpu", "--no-first-run", "--no-pdf-header-footer", "--user-data-dir=" + profile,
-                    "--print-to-pdf=" + pdfPath, new Uri(html).AbsoluteUri }) info.ArgumentList.Add(a);
+                    "--print-to-pdf=" + pdfPath, new Uri(html).AbsoluteUri }) info.Arguments += " \"" + a + "\"";
             using var p = Process.Start(info)!;
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
             try { await p.WaitForExitAsync(cts.Token); }
