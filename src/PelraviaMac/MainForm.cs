@@ -195,8 +195,7 @@ internal sealed partial class MainForm : Form
         {
             brand.Controls.Add(caption);
         }
-        brand.Resize += (_, _) => captionButtons[0].Left = brand.Width - 138;
-        SizeChanged += (_, _) => captionButtons[0].Left = brand.Width - 138;
+        brand.Resize += (_, _) => PlaceCaptionButtons();
         HandleCreated += (_, _) => ApplyTheme();
 
         left.Controls.Add(convList);
@@ -236,6 +235,7 @@ internal sealed partial class MainForm : Form
         split.Panel1.Controls.Add(left);
         split.Panel2.Controls.Add(right);
         status = new StatusStrip { ShowItemToolTips = true, SizingGrip = false };
+        status.Renderer = new GlossyStatusRenderer();
         status.AutoSize = false;
         status.Height = 30;
         status.Padding = new Padding(8, 0, 8, 0);
@@ -246,6 +246,7 @@ internal sealed partial class MainForm : Form
         licensing = new Licensing(FixedLicense());
         licensing.StatusChanged += () => BeginInvoke(new Action(UpdateLicense));
         licenseStatus.Click += (_, _) => ShowLicense(null);
+        Shown += (_, _) => { UpdateLicense(); AnnounceLicense(); };
         historyStatus.ImageAlign = historyStatus.TextAlign = ContentAlignment.MiddleLeft;
         status.Items.AddRange(new ToolStripItem[] { historyStatus, quietStatus, autoStatus, licenseStatus, phoneStatus });
         quietTimer.Tick += (_, _) => { UpdateQuietStatus(); UpdateAutoReply(); };
@@ -349,7 +350,7 @@ internal sealed partial class MainForm : Form
         findClose.Click += (_, _) => CloseFind();
         findOlder.Click += (_, _) => FindStep(-1);
         findNewer.Click += (_, _) => FindStep(1);
-        findTimer.Tick += (_, _) => RunFind();
+        findTimer.Tick += (_, _) => { findTimer.Stop(); RunFind(); };
         findBox.TextChanged += (_, _) =>
         {
             findTimer.Stop();
