@@ -17,8 +17,8 @@ internal static class BluetoothCheck
 
     /// <summary>Runs the checks in order and stops at the first one the rest depend on.
     /// <paramref name="phoneStatus"/> is the status bar's phone line: while Pelravia is connected
-    /// the iPhone isn't asked again. <paramref name="seconds"/> bounds the wait for the iPhone.</summary>
-    public static async Task<List<CheckLine>> RunAsync(Action<string> progress, string phoneStatus, int seconds)
+    /// the iPhone isn't asked again (null: not known, as in the setup wizard). <paramref name="seconds"/> bounds the wait for the iPhone.</summary>
+    public static async Task<List<CheckLine>> RunAsync(Action<string> progress, string? phoneStatus, int seconds)
     {
         var lines = new List<CheckLine>();
 
@@ -64,7 +64,7 @@ internal static class BluetoothCheck
         }
         lines.Add(new("paired", CheckLevel.Ok, "iPhone paired", $"{phone} is paired with this PC and offers Messages."));
 
-        if (phoneStatus.StartsWith("iPhone: connected", StringComparison.Ordinal))
+        if (phoneStatus?.StartsWith("iPhone: connected", StringComparison.Ordinal) is true)
         {
             lines.Add(new("map", CheckLevel.Ok, "Messages reachable", "Pelravia is connected to the iPhone right now."));
             lines.Add(new("messages", CheckLevel.Ok, "Messages allowed", "The iPhone lets Pelravia read and send texts."));

@@ -144,14 +144,14 @@ public sealed class DeviceInformationCustomPairing(string deviceId)
 
     public event TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs>? PairingRequested;
 
-    /// Pairs with a confirmation the handler gives (ConfirmOnly, with the code the phone shows).
+    /// Pairs with a confirmation the handler gives (ConfirmPinMatch: the code the phone shows, as an iPhone pairs).
     public async Task<DevicePairingResult> PairAsync(DevicePairingKinds pairingKindsSupported, DevicePairingProtectionLevel minProtectionLevel)
     {
         if (File.Exists(Remembered) && File.ReadAllLines(Remembered).Contains(deviceId)) return new(DevicePairingResultStatus.AlreadyPaired);
         if (deviceId != PairedIphone.Id || !await PairedIphone.ReachableAsync()) return new(DevicePairingResultStatus.ConnectionRejected);
-        if (!pairingKindsSupported.HasFlag(DevicePairingKinds.ConfirmOnly)) return new(DevicePairingResultStatus.AuthenticationFailure);
+        if (!pairingKindsSupported.HasFlag(DevicePairingKinds.ConfirmPinMatch)) return new(DevicePairingResultStatus.AuthenticationFailure);
 
-        var request = new DevicePairingRequestedEventArgs(DevicePairingKinds.ConfirmOnly, Random.Shared.Next(1000000).ToString("D6"));
+        var request = new DevicePairingRequestedEventArgs(DevicePairingKinds.ConfirmPinMatch, Random.Shared.Next(1000000).ToString("D6"));
         PairingRequested?.Invoke(this, request);
         if (!request.Deferred) request.Decided.TrySetResult(true);
         if (await Task.WhenAny(request.Decided.Task, Task.Delay(TimeSpan.FromSeconds(60))) != request.Decided.Task)

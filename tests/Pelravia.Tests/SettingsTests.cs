@@ -1,4 +1,5 @@
 using System.Net;
+using IPhoneStandIn;
 using System.Net.Sockets;
 using Microsoft.Win32;
 using Pelravia.Shared;
@@ -71,5 +72,20 @@ public class SettingsTests
         var lines = await CheckWithIphoneAt($"{IPAddress.Loopback}:{port}");
         Assert.Equal([("radio", CheckLevel.Ok), ("paired", CheckLevel.Ok), ("map", CheckLevel.Problem)], lines.Select(l => (l.Code, l.Level)));
         Assert.StartsWith("Can't reach the iPhone's messages", lines[2].Detail);
+    }
+
+    [Fact]
+    public async Task Bluetooth_check_with_an_iPhone_that_refuses_Messages_says_to_allow_it()
+    {
+        var path = Path.Combine(TestSetup.Dir, "iphone-refusing.json");
+        var store = Store.Load(path);
+        store.AllowMessages = false;
+        store.Save(path);
+        using var stop = new CancellationTokenSource();
+        var server = new ObexServer(0, path, _ => { });
+        _ = server.RunAsync(stop.Token);
+        var lines = await CheckWithIphoneAt("localhost:" + server.Port);
+        Assert.Equal([("radio", CheckLevel.Ok), ("paired", CheckLevel.Ok), ("map", CheckLevel.Ok), ("messages", CheckLevel.Problem)], lines.Select(l => (l.Code, l.Level)));
+        Assert.Contains("turn on Show Notifications", lines[3].Detail);
     }
 }
