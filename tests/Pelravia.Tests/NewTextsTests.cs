@@ -1,7 +1,10 @@
+using System.Reflection;
+using Microsoft.Win32;
 using Pelravia.Shared;
 
 namespace Pelravia.Tests;
 
+[Collection(nameof(NewTextsTests))]
 public class NewTextsTests
 {
     static Conversation Chat(string replyTo, bool group = false) =>
@@ -35,4 +38,33 @@ public class NewTextsTests
         Assert.False(settings.ShouldReply(Chat("+15551234567"), "Are you free?"));
         Assert.Equal("off", settings.Describe());
     }
+
+    [Fact]
+    public void A_new_text_pops_up_with_a_reply_that_goes_through_the_link_and_mute_keeps_it_away()
+    {
+        File.Delete(Path.Combine(AppData.Dir, "trial.dat"));   // a trial that can send (LicenseTests leave others)
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Pelravia")) key.DeleteValue("TrialStart", false);
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        using var form = new MainForm(demo: true);
+        typeof(MainForm).GetField("link", Private)!.SetValue(form, new DemoLink());
+        void Arrive(string text) => typeof(MainForm).GetMethod("ApplyIncoming", Private)!.Invoke(form,
+            [new List<IncomingText> { new("+15550101", "Maya Chen", DateTime.Now, text, true) }]);
+
+        Arrive("Lunch Thursday?");
+        var popup = Application.OpenForms.OfType<ReplyPopup>().Single();
+        var controls = popup.Controls.Cast<Control>().ToList();
+        controls.OfType<TextBox>().Single().Text = "Yes, 12:30";
+        controls.OfType<IconButton>().Last().PerformClick();   // the send arrow
+        for (var i = 0; i < 100 && !popup.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(popup.IsDisposed);   // sent: the link took it, and it's kept as sent to that number
+        Assert.Contains(LiveStore.Load(), e => e.FromMe && e.Address == "+15550101" && e.Text == "Yes, 12:30");
+
+        ((AppState)typeof(MainForm).GetField("state", Private)!.GetValue(form)).Muted["1:" + HistoryData.Norm("+15550101")] = DateTime.MaxValue;
+        Arrive("Still on?");
+        Assert.Empty(Application.OpenForms.OfType<ReplyPopup>());
+    }
 }
+
+/// <summary>NewTextsTests reset the trial, so they run by themselves.</summary>
+[CollectionDefinition(nameof(NewTextsTests), DisableParallelization = true)]
+public class NewTextsAlone;

@@ -172,7 +172,7 @@ sealed partial class MainForm : Form
             && !history.NeedsPassword && history.Conversations.Count > 0;
         var lastTouched = history.Conversations.SelectMany(c => c.Messages)
             .Where(m => !m.Live).Select(m => m.Time).DefaultIfEmpty(DateTime.MinValue).Max();
-        var fence = new[] { (history.BackupTime ?? DateTime.MinValue).AddMinutes(-5), lastTouched }.Min();
+        var fence = new[] { history.BackupTime?.AddMinutes(-5) ?? DateTime.MinValue, lastTouched }.Min();
         foreach (var e in entries)
         {
             var c = FindOrCreate(e.Key, e.Address, e.Title);
