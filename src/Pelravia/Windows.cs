@@ -48,6 +48,7 @@ sealed class Tour
         TourStep step = steps[at];
         step.Enter?.Invoke();
         entered = true;
+        ring.TopMost = step.Target() is { } t and not Form && t.FindForm() is { TopMost: true };   // over a control of a topmost window (the pop-up's mic)
         card.Fill(at + 1, steps.Count, step.Title, step.Text, at > 0, at == steps.Count - 1);
         if (!shade.Visible)
         {
@@ -56,6 +57,8 @@ sealed class Tour
             card.Show(shade);
         }
         Reposition(null, EventArgs.Empty);
+        if (ring.TopMost) ring.BringToFront();   // Mono raises neither for TopMost nor for Activate
+        card.BringToFront();   // above a window the step's Enter opened
         card.Activate();
     }
 
@@ -103,6 +106,7 @@ sealed class Tour
             band.Exclude(new Rectangle(3, 3, hole.Width, hole.Height));
             ring.Region = band;
             ring.Visible = true;
+            ring.Invalidate();   // Mono doesn't repaint a moved, reshaped window by itself
         }
         else
         {
@@ -156,7 +160,7 @@ sealed class Tour
 
         readonly Label count = new() { AutoSize = true, Location = new Point(18, 14) };
         readonly Label title = new() { AutoSize = true, Location = new Point(18, 34), Font = new Font("Segoe UI Semibold", 13) };
-        readonly Label body = new() { AutoSize = true, Location = new Point(18, 68), MaximumSize = new Size(384, 0) };
+        readonly Label body = new() { Location = new Point(18, 68), MaximumSize = new Size(384, 0) };
         readonly Button back = new() { Text = "Back", Width = 84, Height = 30 };
         readonly Button next = new() { Text = "Next", Width = 100, Height = 30 };
         readonly Button close = new() { Text = "Close", Width = 84, Height = 30 };
@@ -211,9 +215,10 @@ sealed class Tour
             count.Text = $"{n} of {total}";
             title.Text = heading;
             body.Text = text;
+            body.Size = body.GetPreferredSize(body.MaximumSize);   // wrapped to the width (Mono's AutoSize keeps one line)
             back.Visible = canGoBack;
             next.Text = last ? "Finish" : "Next";
-            int buttons = body.Top + body.PreferredHeight + 18;
+            int buttons = body.Bottom + 18;
             next.Location = new Point(402 - next.Width, buttons);
             back.Location = new Point(next.Left - back.Width - 8, buttons);
             close.Location = new Point(18, buttons);

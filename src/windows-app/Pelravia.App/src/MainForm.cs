@@ -17,7 +17,7 @@ internal sealed partial class MainForm : Form
             new TourStep(() => convList, "Mute a chatty conversation",
                 "Right-click a conversation > Mute: for 1 hour, 8 hours or until you unmute. Its texts still come in, " +
                 "without a pop-up or a sound; a bell with a slash shows in the list."),
-            new TourStep(() => search, "Name Search",
+            new TourStep(() => searchPill, "Name Search",
                 "Type a name or a number to find a conversation (words from a text work too)."),
             new TourStep(() => newText, "New text",
                 "Start a text to anyone: type a name or number and pick from your contacts."),
@@ -81,11 +81,11 @@ internal sealed partial class MainForm : Form
             new TourStep(() => backupButton, "Back up now",
                 "Back up the iPhone over the USB cable: brings in texts sent from the iPhone and photos, and removes " +
                 "texts deleted there."),
-            new TourStep(() => backupButton, "The Backup window",
+            new TourStep(TourBackupWindow, "The Backup window",
                 "Plug the iPhone into this PC with its cable and click Back up now. The bar shows how far along it is " +
                 "and about how long is left. Unlock the iPhone and tap Trust if it asks.",
                 tourOpenBackup,
-                () => { if (licenseBalloon) tray.ShowBalloonTip(0); }),
+                tourCloseBackup),
             new TourStep(() => darkToggle, "Dark mode",
                 "Switch between light and dark with one click."),
             new TourStep(() => menuButton, "Menu",
