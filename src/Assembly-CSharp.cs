@@ -231,9 +231,9 @@ internal sealed partial class MainForm
 		{
 			if (startHidden)
 			{
+				aud.ShowInTaskbar = true;   // before Hide: Mono shows a hidden form again when this recreates its window
 				aud.Hide();
 				aud.Opacity = 1.0;
-				aud.ShowInTaskbar = true;
 			}
 			else if (openSetup || !demo && !SetupWizard.Done)
 			{

@@ -29,6 +29,7 @@ sealed partial class Spelling : NativeWindow
         attached.AddOrUpdate(box, this);
         var menu = new ContextMenuStrip();
         menu.Opening += (_, e) => FillMenu(menu);
+        box.ContextMenu = null;       // Mono's TextBox brings its own menu, which would be shown instead
         box.ContextMenuStrip = menu;
         Recheck();
     }
@@ -72,7 +73,7 @@ sealed partial class Spelling : NativeWindow
                         found.Add(((int)e.StartIndex, (int)e.Length));
                     if (Marshal.IsComObject(e)) Marshal.ReleaseComObject(e);
                 }
-                Marshal.ReleaseComObject(errs);
+                if (Marshal.IsComObject(errs)) Marshal.ReleaseComObject(errs);
             }
             catch (Exception) { }
         }

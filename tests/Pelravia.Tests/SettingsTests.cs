@@ -36,6 +36,7 @@ public class SettingsTests
         Assert.True(Spelling.Attach(box));
         Assert.Equal(2, Spelling.ErrorCount(box));
 
+        Assert.Null(box.ContextMenu);     // Mono's TextBox has a menu of its own, which a right-click would show instead
         Cursor.Position = box.PointToScreen(box.GetPositionFromCharIndex(box.Text.IndexOf("tset") + 1));
         box.ContextMenuStrip!.Show(box, Point.Empty);
         Assert.Equal("test", box.ContextMenuStrip.Items[0].Text);
