@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Pelravia;
 
 internal sealed partial class MainForm : Form
@@ -22,7 +20,7 @@ internal sealed partial class MainForm : Form
     // Hand a link to the system: the browser, the mail program.
     void Launch(Uri target)
     {
-        try { Process.Start(new ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true }); }
+        try { ShellCompat.Open(target.AbsoluteUri); }
         catch (Exception error) { MessageBox.Show(this, "Couldn't open it: " + error.Message, "Pelravia"); }
     }
 }

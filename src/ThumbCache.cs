@@ -98,6 +98,6 @@ sealed class ThumbCache
         if (safe.Length == 0) { safe = "attachment"; }
         string file = Path.Combine(temp, Path.GetFileName(a.Path)[..8] + "-" + safe);
         if (!File.Exists(file)) { File.Copy(AttachmentFiles.Plain(a), file); }
-        Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+        ShellCompat.Open(file);
     }
 }

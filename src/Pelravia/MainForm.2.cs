@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
             File.Copy(Linkify.WriteIcs(link, title), save.FileName, overwrite: true);
             if (MessageBox.Show(this, "Saved. Open it in Outlook (or your calendar app) to add the event, or import it in Google Calendar (Settings > Import).\n\nShow the file?",
                     "Add to calendar", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                Process.Start("explorer.exe", "/select,\"" + save.FileName + "\"");
+                ShellCompat.Show(save.FileName);
         }
         catch (Exception ex) { MessageBox.Show(this, "Couldn't save it: " + ex.Message, "Pelravia"); }
     }
@@ -122,6 +122,11 @@ internal sealed partial class MainForm : Form
         var target = Math.Clamp((convList.SelectedIndex < 0 ? 0 : convList.SelectedIndex) + by, 0, convList.Items.Count - 1);
         if (target != convList.SelectedIndex) convList.SelectedIndex = target;
     }
+
+    // Mono's ContainerControl takes Alt+Up/Down as focus moves (.NET leaves arrows with Alt alone):
+    // let them on to the KeyDown handler, which steps the conversations.
+    protected override bool ProcessDialogKey(Keys keyData) =>
+        keyData is not (Keys.Alt | Keys.Up) and not (Keys.Alt | Keys.Down) && base.ProcessDialogKey(keyData);
 
     void StartNewText()
     {
@@ -227,10 +232,10 @@ internal sealed partial class MainForm : Form
             var rows = await Task.Run(() => CsvExport.Write(conversations, from, to, file));
             historyStatus.Text = $"Saved {rows:N0} messages to {Path.GetFileName(file)}";
             Program.Log($"csv export: {rows} rows, {conversations.Count} conversations");
-            if (openAfter) { Process.Start(new ProcessStartInfo(file) { UseShellExecute = true }); return; }
+            if (openAfter) { ShellCompat.Open(file); return; }
             if (MessageBox.Show(this, $"Saved {rows:N0} messages from {conversations.Count:N0} conversations.\n\nShow the file in its folder?",
                 "Export to CSV", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                Process.Start("explorer.exe", "/select,\"" + file + "\"");
+                ShellCompat.Show(file);
         }
         catch (Exception ex)
         {
@@ -252,7 +257,7 @@ internal sealed partial class MainForm : Form
         }
         finally { UseWaitCursor = false; ShowHistoryStatus(); }
         if (problem != null) { if (openAfter) MessageBox.Show(this, problem, "Pelravia", MessageBoxButtons.OK, MessageBoxIcon.Warning); return problem; }
-        if (openAfter) Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+        if (openAfter) ShellCompat.Open(file);
         return null;
     }
 

@@ -38,9 +38,10 @@ internal static class PlaceholderCompat
                 AssignHandle(box.Handle);
         }
 
+        // The box's own window has handled the message already: Mono hands it to every NativeWindow on the handle,
+        // and a second default handling here would leave the box unpainted.
         protected override void WndProc(ref Message m)
         {
-            base.WndProc(ref m);
             if (m.Msg != 0x000F || Text.Length == 0 || box.TextLength > 0 || box.Focused)
                 return;
             using var g = box.CreateGraphics();
