@@ -23,11 +23,12 @@ internal sealed class BackupSettingsWindow : Form
         {
             var l = new Label
             {
-                Text = text, AutoSize = true, MaximumSize = new(560, 0), Location = new(22, y),
+                Text = text, MaximumSize = new(560, 0), Location = new(22, y),
                 Font = f ?? Font, ForeColor = color ?? Theme.Text,
             };
+            l.Size = l.GetPreferredSize(l.MaximumSize);   // wrapped to the width (Mono's AutoSize keeps one line)
             Controls.Add(l);
-            y += l.PreferredHeight + gap;
+            y += l.Height + gap;
             return l;
         }
 

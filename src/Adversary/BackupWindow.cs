@@ -8,7 +8,7 @@ internal sealed class BackupWindow : Form
     private readonly MainForm main;
     private readonly ProgressBar bar = new() { Minimum = 0, Maximum = 100,
         Style = ProgressBarStyle.Continuous, Height = 22 };
-    private readonly Label stage = new() { AutoSize = true, Font = new("Segoe UI Semibold", 10f) };
+    private readonly Label stage = new() { Size = new(540, 40), Font = new("Segoe UI Semibold", 10f) };   // room for two lines (Mono's AutoSize keeps one)
     private readonly Label remaining = new() { AutoSize = true };
     private readonly Button go = new() { Text = "Back up now", Width = 130, Height = 32 };
     private readonly Button close = new() { Text = "Close", Width = 90, Height = 32,
@@ -39,11 +39,12 @@ internal sealed class BackupWindow : Form
         {
             var l = new Label
             {
-                Text = text, AutoSize = true, MaximumSize = new(540, 0), Location = new(22, y),
+                Text = text, MaximumSize = new(540, 0), Location = new(22, y),
                 Font = f ?? Font, ForeColor = color ?? Theme.Text,
             };
+            l.Size = l.GetPreferredSize(l.MaximumSize);   // wrapped to the width (Mono's AutoSize keeps one line)
             Controls.Add(l);
-            y += l.PreferredHeight + gap;
+            y += l.Height + gap;
             return l;
         }
 
@@ -68,7 +69,7 @@ internal sealed class BackupWindow : Form
         stage.MaximumSize = new(540, 0);
         stage.ForeColor = Theme.Text;
         Controls.Add(stage);
-        y += 24;
+        y += 42;
         remaining.Location = new(22, y);
         remaining.ForeColor = Theme.SubText;
         Controls.Add(remaining);

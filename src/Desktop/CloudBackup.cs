@@ -239,6 +239,7 @@ internal static class CloudBackup
         foreach (var sc in convs)
         {
             var c = new Conversation { Key = sc.Key, Title = sc.Title, IsGroup = sc.IsGroup, ReplyTo = sc.ReplyTo, Members = sc.Members };
+            if (!sc.IsGroup && sc.ReplyTo != null && sc.Title != sc.ReplyTo) h.Contacts[HistoryData.Norm(sc.ReplyTo)] = sc.Title;   // the names the loader applies
             foreach (var sm in sc.Messages)
             {
                 var m = new ChatMessage

@@ -75,5 +75,7 @@ public class CoreTests
         var back = CloudBackup.Decrypt(path, "correct horse");
         Assert.Equal("Running late", back.Conversations.Single().Messages.Single().Text);
         Assert.Throws<CloudBackup.WrongPasswordException>(() => CloudBackup.Decrypt(path, "wrong"));
+        CloudBackup.Restore(back);
+        Assert.Equal("Jordan Lee", CloudBackup.RestoredHistory()!.NameFor("+15550102"));
     }
 }

@@ -64,7 +64,7 @@ internal sealed class CloudBackupWindow : Form
         col.Controls.Add(MakeLabel("2.  Backup password", bold: true, top: 6));
         passwordState = new Label { AutoSize = true };
         col.Controls.Add(passwordState);
-        var newPass = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
+        var newPass = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };   // one row (Mono wraps it at first)
         pw1 = new TextBox { UseSystemPasswordChar = true, Width = 200, PlaceholderText = "Backup password" };
         pw2 = new TextBox { UseSystemPasswordChar = true, Width = 200, PlaceholderText = "Type it again" };
         setPassword = new Button { Text = "Set password", AutoSize = true };
