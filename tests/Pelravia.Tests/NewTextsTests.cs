@@ -54,8 +54,10 @@ public class NewTextsTests
         var popup = Application.OpenForms.OfType<ReplyPopup>().Single();
         var controls = popup.Controls.Cast<Control>().ToList();
         controls.OfType<TextBox>().Single().Text = "Yes, 12:30";
+        var ui = new UiQueue();
+        SynchronizationContext.SetSynchronizationContext(ui);   // the send's awaits come back to this thread, as on the UI thread
         controls.OfType<IconButton>().Last().PerformClick();   // the send arrow
-        for (var i = 0; i < 100 && !popup.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        for (var i = 0; i < 100 && !popup.IsDisposed; i++) { Application.DoEvents(); ui.Run(); Thread.Sleep(20); }
         Assert.True(popup.IsDisposed);   // sent: the link took it, and it's kept as sent to that number
         Assert.Contains(LiveStore.Load(), e => e.FromMe && e.Address == "+15550101" && e.Text == "Yes, 12:30");
 
@@ -68,3 +70,12 @@ public class NewTextsTests
 /// <summary>NewTextsTests reset the trial, so they run by themselves.</summary>
 [CollectionDefinition(nameof(NewTextsTests), DisableParallelization = true)]
 public class NewTextsAlone;
+
+/// <summary>Runs what awaits post back on the test's own thread: Mono's WinForms context sends it to the
+/// thread that made its first control, which in a test run is another test's.</summary>
+sealed class UiQueue : SynchronizationContext
+{
+    readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> posted = new();
+    public override void Post(SendOrPostCallback d, object? state) => posted.Enqueue((d, state));
+    public void Run() { while (posted.TryDequeue(out var p)) p.Item1(p.Item2); }
+}
