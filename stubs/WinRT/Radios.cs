@@ -1,5 +1,5 @@
 // Stand-in for Windows' Radio (WinRT, Windows.Devices.Radios): the Bluetooth stand-ins (Bluetooth.cs) are
-// one Bluetooth radio, switched on.
+// one Bluetooth radio, switched on unless the environment variable PELRAVIA_BLUETOOTH says "off".
 namespace Windows.Devices.Radios;
 
 public enum RadioKind { Other = 0, WiFi = 1, MobileBroadband = 2, Bluetooth = 3, FM = 4 }
@@ -15,5 +15,6 @@ public sealed class Radio
     public RadioState State { get; }
 
     public static Task<IReadOnlyList<Radio>> GetRadiosAsync() =>
-        Task.FromResult<IReadOnlyList<Radio>>([new Radio(RadioKind.Bluetooth, RadioState.On)]);
+        Task.FromResult<IReadOnlyList<Radio>>([new Radio(RadioKind.Bluetooth,
+            Environment.GetEnvironmentVariable("PELRAVIA_BLUETOOTH") == "off" ? RadioState.Off : RadioState.On)]);
 }

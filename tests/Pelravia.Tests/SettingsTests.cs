@@ -64,6 +64,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task Bluetooth_check_with_the_radio_off_stops_there_and_says_to_turn_it_on()
+    {
+        Environment.SetEnvironmentVariable("PELRAVIA_BLUETOOTH", "off");
+        try
+        {
+            var lines = await CheckWithIphoneAt(null);
+            Assert.Equal([("radio", CheckLevel.Problem)], lines.Select(l => (l.Code, l.Level)));
+            Assert.StartsWith("Problem: Bluetooth is off.", BluetoothCheck.Summary(lines));
+        }
+        finally { Environment.SetEnvironmentVariable("PELRAVIA_BLUETOOTH", null); }
+    }
+
+    [Fact]
     public async Task Bluetooth_check_with_the_paired_iPhone_out_of_reach_says_messages_cant_be_reached()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);
