@@ -28,6 +28,17 @@ public class LicenseTests
     }
 
     [Fact]
+    public void A_fixed_status_only_restricts_and_never_lets_an_ended_trial_send()
+    {
+        TrialStarted(15);
+        Assert.False(new Licensing(new LicenseStatus(LicenseKind.Licensed)).Status.CanSend);
+        Assert.False(new Licensing(new LicenseStatus(LicenseKind.Trial, 12)).Status.CanSend);
+        TrialStarted(3);
+        Assert.Equal(LicenseKind.TrialEnded, new Licensing(new LicenseStatus(LicenseKind.TrialEnded)).Status.Kind);
+        Assert.Equal(LicenseKind.Trial, new Licensing(new LicenseStatus(LicenseKind.Licensed)).Status.Kind);
+    }
+
+    [Fact]
     public void A_trial_started_3_days_ago_has_11_days_left_to_send()
     {
         TrialStarted(3);
