@@ -414,7 +414,7 @@ internal sealed class ChatView : Control
                 TextRenderer.DrawText(g, r.Name, small, At(r.NameR), Theme.Meta, Plain | TextFormatFlags.EndEllipsis);
             foreach (var (a, rect) in r.Photos)
             {
-                using var path = Round(At(rect), rad);
+                using var path = Glossy.Round(At(rect), rad);
                 if (thumbs.Get(a) is { } bmp)
                 {
                     g.SetClip(path);
@@ -425,7 +425,7 @@ internal sealed class ChatView : Control
             }
             if (!r.Bubble.IsEmpty)
             {
-                using var path = Round(At(r.Bubble), rad);
+                using var path = Glossy.Round(At(r.Bubble), rad);
                 using (var b = new SolidBrush(mine ? Theme.Mine : Theme.Theirs)) g.FillPath(b, path);
                 if (lit) using (var pen = new Pen(Theme.MatchText, 2)) g.DrawPath(pen, path);
                 var color = mine ? Color.White : Theme.Text;
@@ -438,7 +438,7 @@ internal sealed class ChatView : Control
             }
             if (r.Reactions != null)
             {
-                using var path = Round(At(r.ReactR), r.ReactR.Height / 2);
+                using var path = Glossy.Round(At(r.ReactR), r.ReactR.Height / 2);
                 using (var b = new SolidBrush(Theme.Badge)) g.FillPath(b, path);
                 using (var pen = new Pen(BackColor, 2)) g.DrawPath(pen, path);
                 TextRenderer.DrawText(g, r.Reactions, body, At(r.ReactR), Theme.Text,
@@ -458,18 +458,6 @@ internal sealed class ChatView : Control
         g.DrawLine(pen, x, y + s, x - s / 2, y + s * 3);
         using var b = new SolidBrush(Theme.MatchText);
         g.FillEllipse(b, x - s / 2, y, s * 3 / 2, s * 3 / 2);
-    }
-
-    private static GraphicsPath Round(Rectangle r, int rad)
-    {
-        var p = new GraphicsPath();
-        int d = Math.Max(1, Math.Min(rad * 2, Math.Min(r.Width, r.Height)));
-        p.AddArc(r.X, r.Y, d, d, 180, 90);
-        p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        p.CloseFigure();
-        return p;
     }
 
     protected override void Dispose(bool disposing)
