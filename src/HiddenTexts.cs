@@ -40,6 +40,10 @@ internal static class HiddenTexts
         }
     }
 
+    /// <summary>Whether a text the phone still lists was deleted here.</summary>
+    public static bool Holds(string key, ChatMessage m) =>
+        AppData.Read<List<HiddenText>>(File).Any(h => h.Key == key && Matches(h, m));
+
     /// <summary>
     /// The same text seen again: by id, or, as a text that came in live has no Guid until
     /// a backup brings it, by direction, words and a time within three minutes.

@@ -41,6 +41,7 @@ internal sealed partial class MainForm : Form
             // notification for the same message, so compare by the words, not by the
             // minute they were stamped.
             if (conv.Messages.Any(m => LiveStore.SameText(m, false, t.Text, t.Time))) continue;
+            if (HiddenTexts.Holds(conv.Key, new ChatMessage { Time = t.Time, FromMe = false, Text = t.Text })) continue;
             // Emoji reactions arrive as plain words in quotes ("Loved “hi”") rather than
             // anything iMessage tells us about; append one to the message it reacts to.
             if (Tapbacks.Apply(conv, t.Text, conv.Title, t.Time))

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using Pelravia;
 using Pelravia.Shared;
@@ -32,6 +33,15 @@ public class ReaderTests
         HiddenTexts.Apply(again);
 
         Assert.Equal(["hi", "bye"], again.Conversations[0].Messages.Select(m => m.Text));
+
+        // The phone still lists it: the first poll after a start must not bring it back as a live text.
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        using var form = new MainForm(demo: true);
+        typeof(MainForm).GetField("history", Private)!.SetValue(form, again);
+        typeof(MainForm).GetMethod("ApplyIncoming", Private)!.Invoke(form,
+            [new List<IncomingText> { new("+15551234567", "Maya", T.AddMinutes(2), "secret", false) }]);
+        Assert.Equal(["hi", "bye"], again.Conversations[0].Messages.Select(m => m.Text));
+        Assert.DoesNotContain(LiveStore.Load(), e => e.Text == "secret");
     }
 
     [Fact]
