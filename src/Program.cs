@@ -379,7 +379,7 @@ internal sealed partial class MainForm : Form
         string mailto = $"mailto:{"feedback@support.example"}?subject={Uri.EscapeDataString("Pelravia feedback")}&body={Uri.EscapeDataString(bodyText)}";
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mailto) { UseShellExecute = true });
+            ShellCompat.Open(mailto);
         }
         catch
         {
