@@ -98,6 +98,7 @@ internal sealed class ObexServer
 
         private byte[] Handle(byte op, byte[] data)
         {
+            using var held = Store.Hold(server.storePath);
             var store = Store.Load(server.storePath);
             if (op == 0x80) return Connect(store, data);
             if (op == 0x81)

@@ -24,6 +24,7 @@ internal static class Program
                 return 0;
             case ["text", var from, var name, var text]:
             {
+                using var held = Store.Hold(path);
                 var store = Store.Load(path);
                 Console.WriteLine(store.AddText(from, name, text));
                 store.Save(path);
@@ -35,6 +36,7 @@ internal static class Program
                 return 0;
             case ["contact", var name, var number]:
             {
+                using var held = Store.Hold(path);
                 var store = Store.Load(path);
                 var contact = store.Contacts.FirstOrDefault(c => c.Name == name);
                 if (contact is null) store.Contacts.Add(contact = new Contact { Name = name });

@@ -43,6 +43,24 @@ internal sealed class Store
         return JsonSerializer.Deserialize<Store>(File.ReadAllText(path), Json)!;
     }
 
+    /// Holds the store for one load-change-save against this process's other threads (FileShare.None) and the
+    /// other processes (Lock, an fcntl lock on Mono), so that no `text` run writes over a send being saved.
+    public static FileStream Hold(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        for (;; Thread.Sleep(20))
+        {
+            FileStream? held = null;
+            try
+            {
+                held = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                held.Lock(0, 1);
+                return held;
+            }
+            catch (IOException) { held?.Dispose(); }
+        }
+    }
+
     public void Save(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
