@@ -77,10 +77,10 @@ namespace Windows.Devices.Bluetooth
             catch (Exception) { return null; }
         }
 
-        /// Whether the stand-in answers (in range, in Bluetooth terms).
-        internal static async Task<bool> ReachableAsync()
+        /// Whether the stand-in answers (in range, in Bluetooth terms); over Bluetooth, not with the radio off.
+        internal static async Task<bool> ReachableAsync(bool overBluetooth = true)
         {
-            if (Address is not var (host, port)) return false;
+            if (Address is not var (host, port) || overBluetooth && Radios.Radio.Off) return false;
             using var client = new TcpClient();
             try
             {

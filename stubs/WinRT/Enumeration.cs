@@ -114,7 +114,7 @@ public sealed class DeviceWatcher
         {
             while (!stop.IsCancellationRequested)
             {
-                bool up = (usb || bluetooth) && await PairedIphone.ReachableAsync();
+                bool up = (usb || bluetooth) && await PairedIphone.ReachableAsync(overBluetooth: !usb);
                 if (stop.IsCancellationRequested) return;
                 if (usb && was is null) Added?.Invoke(this, DeviceInformation.UsbInterface(up));
                 else if (usb && up != was) Updated?.Invoke(this, new(DeviceInformation.UsbId, new Dictionary<string, object> { [DeviceInformation.InterfaceEnabled] = up }));

@@ -15,6 +15,8 @@ public sealed class Radio
     public RadioState State { get; }
 
     public static Task<IReadOnlyList<Radio>> GetRadiosAsync() =>
-        Task.FromResult<IReadOnlyList<Radio>>([new Radio(RadioKind.Bluetooth,
-            Environment.GetEnvironmentVariable("PELRAVIA_BLUETOOTH") == "off" ? RadioState.Off : RadioState.On)]);
+        Task.FromResult<IReadOnlyList<Radio>>([new Radio(RadioKind.Bluetooth, Off ? RadioState.Off : RadioState.On)]);
+
+    /// The Bluetooth radio is switched off: no Bluetooth device answers (Bluetooth.cs).
+    internal static bool Off => Environment.GetEnvironmentVariable("PELRAVIA_BLUETOOTH") == "off";
 }
