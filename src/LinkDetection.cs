@@ -110,6 +110,8 @@ internal static partial class Linkify {
 
         void Date(Match m, DateTime day, bool evening = false) {
             var time = m.Groups["time"].Success ? ParseTime(m.Groups["time"].Value) : null;
+            if (evening && time?.Hours is >= 7 and <= 11 && !m.Groups["time"].Value.ToLowerInvariant().Contains("m"))
+                time += TimeSpan.FromHours(12); // "tonight at 8" is eight in the evening
             // Trailing whitespace isn't part of the date, so it neither shows
             // the underline nor becomes part of the link
             var end = m.Length;

@@ -63,6 +63,16 @@ public class CoreTests
     }
 
     [Fact]
+    public void Links_put_tonight_at_8_in_the_evening_and_take_no_code_out_of_a_longer_number()
+    {
+        var sent = new DateTime(2026, 3, 2, 9, 0, 0);
+        Assert.Equal(sent.Date.AddHours(20), Linkify.Find("Dinner tonight at 8?", sent).Single().When);
+        Assert.Equal("123456", OneTimeCode.Find("Your verification code is 123 456"));
+        Assert.Null(OneTimeCode.Find("Please confirm order 123456789"));
+        Assert.Null(OneTimeCode.Find("Please confirm order 123 4567"));
+    }
+
+    [Fact]
     public void Cloud_backup_round_trips_and_refuses_a_wrong_password()
     {
         var (salt, key) = CloudBackup.NewKey("correct horse");

@@ -6,7 +6,7 @@ namespace Pelravia;
 internal static partial class OneTimeCode
 {
   [GeneratedRegex(@"\b(code|verification|verify|otp|passcode|pass code|pin|one[- ]time|2fa|security|login|log-in|sign[- ]in|confirm)", RegexOptions.IgnoreCase)] private static partial Regex KeywordRx();
-  [GeneratedRegex(@"(?<![\d$.,:/-])(?:G-)?(\d{3}[- ]\d{3}|\d{4,8})(?![\d.,:/]\d)(?!\s*(?:am|pm|%|\$))", RegexOptions.IgnoreCase)] private static partial Regex CodeRx();
+  [GeneratedRegex(@"(?<![\d$.,:/-]|\d[- ])(?:G-)?(\d{3}[- ]\d{3}|\d{4,8})(?!\d|[.,:/]\d)(?!\s*(?:am|pm|%|\$))", RegexOptions.IgnoreCase)] private static partial Regex CodeRx();
 
   // Heuristic first match - deliberately strict requiring both an auth keyword
   // and an isolated run of digits - so price lists, times and order numbers do
