@@ -16,6 +16,7 @@ sealed partial class Spelling : NativeWindow
     readonly ISpellChecker checker;
     readonly System.Windows.Forms.Timer delay = new() { Interval = 350 };
     List<(int Start, int Length)> errors = new();
+    Font? bold;
 
     Spelling(TextBox box, ISpellChecker checker)
     {
@@ -87,13 +88,14 @@ sealed partial class Spelling : NativeWindow
     void FillMenu(ContextMenuStrip menu)
     {
         menu.Items.Clear();
+        if (delay.Enabled) { delay.Stop(); Recheck(); }   // the text changed since the last check
         var caret = box.GetCharIndexFromPosition(box.PointToClient(Cursor.Position));
         if (ErrorAt(caret) is { } err)
         {
             var word = box.Text.Substring(err.Start, err.Length);
             var suggestions = Suggestions(word);
             foreach (var s in suggestions)
-                menu.Items.Add(new ToolStripMenuItem(s, null, (_, _) => Replace(err, s)) { Font = new Font(menu.Font, FontStyle.Bold) });
+                menu.Items.Add(new ToolStripMenuItem(s, null, (_, _) => Replace(err, s)) { Font = bold ??= new Font(menu.Font, FontStyle.Bold) });
             if (suggestions.Count == 0)
                 menu.Items.Add(new ToolStripMenuItem("No suggestions") { Enabled = false });
             menu.Items.Add("Add to dictionary", null, (_, _) =>

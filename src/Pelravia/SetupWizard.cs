@@ -20,6 +20,7 @@ internal sealed class SetupWizard : Form
 
     private readonly ISetupProbe probe;
     private readonly Label[] stepLabels = new Label[StepNames.Length];
+    private readonly Font stepFont = new("Segoe UI", 10.5F), stepBoldFont = new("Segoe UI", 10.5F, FontStyle.Bold);
     private readonly PictureBox[] stepOrbs = new PictureBox[StepNames.Length];
     private readonly bool[] ok = new bool[StepNames.Length];
 
@@ -268,7 +269,7 @@ internal sealed class SetupWizard : Form
                 done ? Color.FromArgb(52, 199, 89) : s == i ? Color.FromArgb(0, 122, 255) : Color.FromArgb(150, 150, 158),
                 LogicalToDeviceUnits(26));
             orb?.Dispose();
-            stepLabels[s].Font = new Font("Segoe UI", 10.5F, s == i ? FontStyle.Bold : FontStyle.Regular);
+            stepLabels[s].Font = s == i ? stepBoldFont : stepFont;
             stepLabels[s].ForeColor = s == i ? Theme.ChromeText : Theme.ChromeTextDim;
         }
         content.ResumeLayout();
@@ -372,7 +373,9 @@ internal sealed class SetupWizard : Form
     /// <summary>Uses the backup that's already there; the buttons are how to make a fresh backup appear.</summary>
     private async Task<CheckResult> CheckHistoryAsync()
     {
+        var version = checkVersion;
         var backup = await probe.BackupAsync();
+        if (version != checkVersion) return new CheckResult(CheckState.Working, ""); // left the step meanwhile: CheckAsync drops it
         var devicesInstalled = probe.AppleDevicesInstalled;
 
         actions.Controls.Clear();

@@ -126,7 +126,7 @@ sealed class Tour
                 : s;
             Rectangle near = window.IntersectsWith(anchor) ? window : Screen.FromRectangle(anchor).WorkingArea;
             bool below = anchor.Bottom + 12 + size.Height <= near.Bottom;
-            int x = Math.Clamp(anchor.X + anchor.Width / 2 - size.Width / 2, near.X + 8, near.Right - size.Width - 8);
+            int x = Math.Max(near.X + 8, Math.Min(anchor.X + anchor.Width / 2 - size.Width / 2, near.Right - size.Width - 8));
             int y = below ? anchor.Bottom + 12 : Math.Max(near.Y + 8, anchor.Y - 12 - size.Height);
             bool roomAbove = anchor.Y - 12 - size.Height >= near.Y;
             if (!below && !roomAbove && target is Form)

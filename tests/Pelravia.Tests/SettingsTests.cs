@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using IPhoneStandIn;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -41,6 +42,45 @@ public class SettingsTests
         box.ContextMenuStrip!.Show(box, Point.Empty);
         Assert.Equal("test", box.ContextMenuStrip.Items[0].Text);
         box.ContextMenuStrip.Close();
+
+        box.Text = "I wrote a tset with two mis";     // right-clicked again before the re-check's delay is up
+        Cursor.Position = box.PointToScreen(box.GetPositionFromCharIndex(25));
+        box.ContextMenuStrip.Show(box, Point.Empty);
+        Assert.Contains("Undo", box.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+        box.ContextMenuStrip.Close();
+    }
+
+    /// <summary>A phone that is all set up, but whose backup lookup only answers when told to.</summary>
+    sealed class SlowBackupProbe : ISetupProbe
+    {
+        public readonly TaskCompletionSource<HistoryLoader.BackupStatus> Backup = new();
+        public Task<CheckResult> BluetoothAsync() => Task.FromResult(new CheckResult(CheckState.Ok, "On"));
+        public Task<(CheckResult Check, string? Phone)> PairedAsync() => Task.FromResult((new CheckResult(CheckState.Ok, "Paired"), (string?)"iPhone"));
+        public Task<CheckResult> MessagesAsync() => Task.FromResult(new CheckResult(CheckState.Ok, "Allowed"));
+        public Task<HistoryLoader.BackupStatus> BackupAsync() => Backup.Task;
+        public bool AppleDevicesInstalled => true;
+        public Task OpenAppleDevicesAsync() => Task.CompletedTask;
+        public void StartDiscovery(Action<PhoneCandidate> found) { }
+        public void StopDiscovery() { }
+        public Task<string?> PairAsync(PhoneCandidate phone, Func<string, Task<bool>> confirmPin) => Task.FromResult<string?>(null);
+    }
+
+    [Fact]
+    public void Setup_wizard_left_while_the_backup_lookup_runs_keeps_the_page_it_went_to()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        var probe = new SlowBackupProbe();
+        using var wizard = new SetupWizard(probe);
+        wizard.Show();
+        void ShowStep(int step) => typeof(SetupWizard).GetMethod("ShowStep", Private)!.Invoke(wizard, [step]);
+        ShowStep(4);      // Message history: its lookup starts
+        ShowStep(3);      // Back, before it answers
+        probe.Backup.SetResult(new HistoryLoader.BackupStatus(null, null, false, false));
+        for (var i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        var body = (Label)typeof(SetupWizard).GetField("body", Private)!.GetValue(wizard)!;
+        var actions = (FlowLayoutPanel)typeof(SetupWizard).GetField("actions", Private)!.GetValue(wizard)!;
+        Assert.StartsWith("The iPhone only shares texts with a PC you allow.", body.Text);
+        Assert.Empty(actions.Controls);
     }
 
     /// <summary>The check against the iPhone stand-in at an address; null: no iPhone paired.</summary>
