@@ -220,6 +220,7 @@ internal sealed partial class MainForm : Form {
     /// <summary>Verifies the cloud backup's encryption end to end: a backup with a test
     /// password, read it back, compare the counts, and that a wrong one can't open it.</summary>
     private void CloudSelfTest(string folder) {
+        var kept = CloudBackup.LoadKey();   // the user's own key, put back afterwards
         var (key, salt) = CloudBackup.NewKey("test-only-Passw0rd");
         CloudBackup.SaveKey(key, salt);
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -238,7 +239,8 @@ internal sealed partial class MainForm : Form {
             + $"{back.Conversations.Count}/{history.Conversations.Count}, data files {back.Data.Count}, "
             + $"size {size / 1024} KB, {sw.Elapsed.TotalSeconds:F1}s; wrong password {refused}; "
             + $"readable texts in the file: {readable}");
-        CloudBackup.ForgetKey();
+        if (kept is { } k) CloudBackup.SaveKey(k.Salt, k.Key);
+        else CloudBackup.ForgetKey();
     }
 
     /// <summary>Fills the insert-template menu, with this conversation's name filled

@@ -25,10 +25,12 @@ internal sealed class PrintPreviewWindow : Form
         for (var i = 0; i < doc.PageCount; i++)
         {
             using var full = doc.Page(i);
+            var scaled = new Bitmap(full, 360, full.Height * 360 / full.Width);
+            Disposed += (_, _) => scaled.Dispose();
             var tile = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Margin = new Padding(10), Tag = i };
             tile.Controls.Add(new PictureBox
             {
-                Image = new Bitmap(full, 360, full.Height * 360 / full.Width),
+                Image = scaled,
                 SizeMode = PictureBoxSizeMode.AutoSize,
                 BorderStyle = BorderStyle.FixedSingle,
             });

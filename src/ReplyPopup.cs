@@ -122,6 +122,7 @@ internal sealed class ReplyPopup : Form
         };
         sendButton.Click += async (_, _) => await SendAsync();
         var menu = new ContextMenuStrip();
+        Disposed += (_, _) => { tip.Dispose(); menu.Dispose(); };
         templates.Click += (_, _) =>
         {
             menu.Items.Clear();

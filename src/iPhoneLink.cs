@@ -189,11 +189,12 @@ internal sealed class DemoLink : IPhoneLink
         {
             using (var g = Graphics.FromImage(pic))
             using (var sky = new LinearGradientBrush(new Rectangle(0, 0, 120, 120), Color.FromArgb(255, 170, 90), Color.FromArgb(120, 60, 160), 90))
+            using (var sea = new SolidBrush(Color.FromArgb(40, 70, 110)))
             using (var ms = new MemoryStream())
             {
                 g.FillRectangle(sky, 0, 0, 120, 120);
                 g.FillEllipse(Brushes.Gold, 40, 50, 40, 40);
-                g.FillRectangle(new SolidBrush(Color.FromArgb(40, 70, 110)), 0, 78, 120, 42);
+                g.FillRectangle(sea, 0, 78, 120, 42);
                 pic.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 h.Photos[HistoryData.Norm("+15550101")] = ms.ToArray();
             }

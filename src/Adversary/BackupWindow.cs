@@ -14,6 +14,8 @@ internal sealed class BackupWindow : Form
     private readonly Button close = new() { Text = "Close", Width = 90, Height = 32,
         DialogResult = DialogResult.Cancel };
     private readonly Stopwatch clock = new();
+    private TimeSpan before;   // how long the run had been going when this window opened
+    private TimeSpan Elapsed => clock.Elapsed + before;
     private int best;
     private bool finished;
 
@@ -121,6 +123,7 @@ internal sealed class BackupWindow : Form
         finished = false;
         best = 0;
         bar.Value = 0;
+        before = TimeSpan.Zero;
         clock.Restart();
         ShowRunning(0);
         main.BackUpNowAsync();
@@ -128,7 +131,7 @@ internal sealed class BackupWindow : Form
 
     private void ShowRunning(int percent)
     {
-        if (!clock.IsRunning) clock.Start();
+        if (!clock.IsRunning) { clock.Start(); before = DateTime.Now - main.BackupStarted; }
         go.Text = "Stop";
         close.Text = "Hide";
         OnProgress(percent);
@@ -139,9 +142,9 @@ internal sealed class BackupWindow : Form
         if (p < best) return; // The bar doesn't run backwards.
         best = p;
         bar.Value = Math.Clamp(p, 0, 100);
-        remaining.Text = p < 3 || p >= 100 || clock.Elapsed.TotalSeconds <= 5
+        remaining.Text = p < 3 || p >= 100 || Elapsed.TotalSeconds <= 5
             ? (p < 100 ? "Working out the time left…" : "")
-            : $"{Left(TimeSpan.FromSeconds(clock.Elapsed.TotalSeconds * (100 - p) / p))}   ({p}%)";
+            : $"{Left(TimeSpan.FromSeconds(Elapsed.TotalSeconds * (100 - p) / p))}   ({p}%)";
     }
 
     private static string Left(TimeSpan t) =>
@@ -155,7 +158,7 @@ internal sealed class BackupWindow : Form
     {
         clock.Stop();
         stage.Text = message;
-        remaining.Text = ok ? $"Took {(clock.Elapsed.TotalSeconds < 60 ? "less than a minute" : $"{Math.Round(clock.Elapsed.TotalMinutes)} min")}" : "";
+        remaining.Text = ok ? $"Took {(Elapsed.TotalSeconds < 60 ? "less than a minute" : $"{Math.Round(Elapsed.TotalMinutes)} min")}" : "";
         if (ok) bar.Value = 100;
         finished = ok;
         go.Text = ok ? "Done" : "Try again";

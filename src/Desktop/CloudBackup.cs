@@ -59,7 +59,7 @@ internal static class CloudBackup
 
     sealed record SavedKey(string Salt, string Key);
 
-    static (byte[] Salt, byte[] Key)? LoadKey()
+    internal static (byte[] Salt, byte[] Key)? LoadKey()
     {
         try
         {

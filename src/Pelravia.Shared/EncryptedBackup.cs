@@ -41,8 +41,12 @@ public sealed class EncryptedBackup : IDisposable
         var wrapped = (byte[])plist["ManifestKey"]!;
         var dbKey = Unwrap(classKeys[BitConverter.ToInt32(wrapped, 0)], wrapped.AsSpan(4).ToArray());
         manifestCopy = Path.GetTempFileName();
-        Decrypt(Path.Combine(dir, "Manifest.db"), dbKey, manifestCopy, null);
-        manifest = HistoryLoader.Open(manifestCopy);
+        try
+        {
+            Decrypt(Path.Combine(dir, "Manifest.db"), dbKey, manifestCopy, null);
+            manifest = HistoryLoader.Open(manifestCopy);
+        }
+        catch { File.Delete(manifestCopy); throw; }   // no object to dispose of it later
     }
 
     public static bool IsEncrypted(string dir) =>

@@ -11,11 +11,11 @@ sealed partial class MainForm : Form
 	{
 		if (!demo && ArgAfter("--test-archive-real") is { } terms)
 		{
-			foreach (var term in terms.Split(',', StringSplitOptions.None))
+			foreach (var (term, number) in terms.Split(',', StringSplitOptions.None).Select((t, i) => (t, i + 1)))
 			{
 				var watch = Stopwatch.StartNew();
 				var hits = ArchiveQuery.Run(history.Conversations, term, null, null, false);
-				Program.Log($"archive test: term #{Array.IndexOf(terms.Split(',', StringSplitOptions.None), term) + 1}: {hits.Count} matches in {hits.Select(h => h.Msg.Time.Year).Distinct().Count()} years, {watch.Elapsed.TotalMilliseconds:F0} ms");
+				Program.Log($"archive test: term #{number}: {hits.Count} matches in {hits.Select(h => h.Msg.Time.Year).Distinct().Count()} years, {watch.Elapsed.TotalMilliseconds:F0} ms");
 			}
 			exiting = true;
 			Close();
@@ -292,7 +292,7 @@ sealed partial class MainForm : Form
 			foreach (var sample in new[]
 			{
 				"Loved “" + mine.Text + "”",
-				"Laughed at “" + mine.Text.Substring(0, 5) + "…”",
+				"Laughed at “" + mine.Text.Substring(0, Math.Min(5, mine.Text.Length)) + "…”",
 				"Removed a heart from “x”",
 				"Reacted 🎉 to “" + mine.Text + "”",
 				"Loved an image",

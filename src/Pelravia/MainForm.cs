@@ -51,7 +51,8 @@ internal sealed partial class MainForm : Form
                     LiveStore.Append(new LiveEntry { Key = conv.Key, Address = conv.ReplyTo,
                         Title = conv.Title, Time = t.Time, FromMe = false, Text = t.Text });
                 if (conv == current) chat.RefreshLayout();
-                if (t.IsNew && (conv != current || ActiveForm != this) && !winQuiet) ShowPopup(conv, t.Text);
+                if (t.IsNew && (conv != current || ActiveForm != this) && !winQuiet && !IsMuted(conv.Key)
+                    && !(quiet && !ComesThroughQuiet(conv.Key) && state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
                 continue;
             }
             var msg = new ChatMessage
@@ -99,7 +100,7 @@ internal sealed partial class MainForm : Form
         var canReply = !c.IsGroup && c.ReplyTo is not null;
         new ReplyPopup(c.Key, c.Title, text, canReply,
             t => SendToAsync(c, t),
-            () => { ShowFromTray(); search.Text = ""; current = c; RefreshList(); ShowConversation(c); })
+            () => { ShowFromTray(); search.Text = ""; ShowConversation(c); RefreshList(); })
         .ShowInCorner();
     }
 

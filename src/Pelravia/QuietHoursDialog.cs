@@ -7,8 +7,8 @@ namespace Pelravia;
 internal sealed class QuietHoursDialog : Form
 {
     private readonly CheckBox enabled = new() { Text = "Turn on quiet hours", AutoSize = true, Font = new Font("Segoe UI Semibold", 10) };
-    private readonly DateTimePicker from = new() { Format = DateTimePickerFormat.Time, CustomFormat = "h:mm tt", ShowUpDown = true, Width = 110 };
-    private readonly DateTimePicker to = new() { Format = DateTimePickerFormat.Time, CustomFormat = "h:mm tt", ShowUpDown = true, Width = 110 };
+    private readonly DateTimePicker from = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "h:mm tt", ShowUpDown = true, Width = 110 };
+    private readonly DateTimePicker to = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "h:mm tt", ShowUpDown = true, Width = 110 };
     private readonly CheckBox[] days = new CheckBox[7];
     private readonly RadioButton muteBoth = new() { Text = "No sound and no pop-up", AutoSize = true };
     private readonly RadioButton muteSound = new() { Text = "No sound, but still show the pop-up", AutoSize = true };

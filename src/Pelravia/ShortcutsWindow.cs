@@ -36,6 +36,7 @@ internal sealed class ShortcutsWindow : Form
         ForeColor = Theme.Text;
         int y = 16;
         var bold = new Font("Segoe UI Semibold", 10);
+        Disposed += (_, _) => bold.Dispose();
         foreach (var (key, does) in All)
         {
             Controls.Add(new Label { Text = key, Font = bold, Location = new(20, y), AutoSize = true, UseMnemonic = false });

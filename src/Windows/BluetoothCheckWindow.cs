@@ -43,7 +43,7 @@ internal sealed class BluetoothCheckWindow : Form
     {
         again.Enabled = copy.Enabled = false;
         copy.Text = "Copy results";
-        results.Controls.Clear();
+        while (results.Controls.Count > 0) results.Controls[0].Dispose();   // the last check's rows
         results.Controls.Add(new Label { Text = "Checking this PC's Bluetooth for texting with an iPhone", Font = new Font("Segoe UI Semibold", 12f), AutoSize = true, Margin = new Padding(0, 0, 0, 8) });
         results.Controls.Add(progress);
         try { last = await BluetoothCheck.RunAsync(p => BeginInvoke(new Action(() => progress.Text = p)), phoneStatus(), 8); }

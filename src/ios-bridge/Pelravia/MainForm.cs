@@ -11,6 +11,7 @@ sealed partial class MainForm : Form
     public event Action<bool, string>? BackupDone;
     public bool BackupRunning => backingUp is not null;
     public int BackupPercent => backupPercent;
+    public DateTime BackupStarted { get; private set; }
     public void StopBackup() => backingUp?.Cancel();
     void ShowBackupWindow(bool start = false)
     {
@@ -71,6 +72,7 @@ sealed partial class MainForm : Form
             return;
         }
         backingUp = new CancellationTokenSource();
+        BackupStarted = DateTime.Now;
         SetBackupButton(0);
         var before = historyStatus.Text;
         string? failed = null;
@@ -181,6 +183,7 @@ sealed partial class MainForm : Form
             if (backupGoneQuiet && e.Time < fence)
             {
                 dropped.Add(e);
+                if (c.Messages.Count == 0) history.Conversations.Remove(c);   // FindOrCreate made it for this text alone
                 continue;
             }
             if (Tapbacks.Apply(c, e.Text, e.FromMe ? "You" : c.Title, e.Time)) { keep.Add(e); continue; }

@@ -413,9 +413,10 @@ internal sealed partial class MainForm : Form
         get
         {
             if (history.BackupTime is not { } t) return "There's no iPhone backup on this PC yet.";
-            return (DateTime.Now + clockShift).Date == t.Date.AddDays(1)
-                ? $"Last backup: yesterday, {t:h:mm tt}."
-                : $"Last backup: {BackupAgeDays} days ago ({t:MMM d}).";
+            var days = ((DateTime.Now + clockShift).Date - t.Date).Days;
+            return days == 0 ? $"Last backup: today, {t:h:mm tt}."
+                : days == 1 ? $"Last backup: yesterday, {t:h:mm tt}."
+                : $"Last backup: {days} days ago ({t:MMM d}).";
         }
     }
 
