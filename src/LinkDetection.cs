@@ -25,12 +25,12 @@ internal static partial class Linkify {
     [GeneratedRegex(@"\b(?<day>today|tonight|tomorrow|monday|tuesday|wednesday|thursday|friday|saturday|sunday|mon|tue|tues|wed|thu|thur|thurs|fri|sat|sun)\b(?:" + Time + ")?",
         RegexOptions.IgnoreCase)]
     private static partial Regex DayRx();
-    [GeneratedRegex(@"\b(?<mon>jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)[a-z]*\.?\s+(?<d>\d{1,2})(?:st|nd|rd|th)?(?:,?\s+(?<y>\d{4}))?(?:" + Time + ")?",
+    [GeneratedRegex(@"\b(?<mon>jan|feb|mar|apr|may|jun|jul|aug|sep|sept|oct|nov|dec)(?:uary|ruary|ch|il|e|y|ust|tember|ember|ober)?\.?\s+(?<d>\d{1,2})(?!\d)(?:st|nd|rd|th)?(?:,?\s+(?<y>\d{4}))?(?:" + Time + ")?",
         RegexOptions.IgnoreCase)]
     private static partial Regex MonthDayRx();
     [GeneratedRegex(@"(?<![\d/])(?<m>\d{1,2})/(?<d>\d{1,2})(?:/(?<y>\d{2,4}))?(?![\d/])(?:" + Time + ")?")]
     private static partial Regex SlashDateRx();
-    private const string Time = @"(?:\s*(?:at|@)\s*|\s+)(?<time>\d{1,2}(?::\d{2})?\s*(?:[ap]\.?m\.?)?|noon)";
+    private const string Time = @"(?:\s*(?:at|@)\s*|\s+)(?<time>\d{1,2}(?!\d)(?::\d{2})?\s*(?:[ap]\.?m\.?)?|noon)";
 
     /// <summary>What's actionable in <paramref name="text"/>, in reading
     /// order.</summary>

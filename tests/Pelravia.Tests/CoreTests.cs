@@ -63,10 +63,12 @@ public class CoreTests
     }
 
     [Fact]
-    public void Links_put_tonight_at_8_in_the_evening_and_take_no_code_out_of_a_longer_number()
+    public void Links_read_dates_and_times_as_meant_and_take_no_code_out_of_a_longer_number()
     {
         var sent = new DateTime(2026, 3, 2, 9, 0, 0);
         Assert.Equal(sent.Date.AddHours(20), Linkify.Find("Dinner tonight at 8?", sent).Single().When);
+        Assert.False(Linkify.Find("Lunch tomorrow at 1030", sent).Single().HasTime);   // not 10:00
+        Assert.Empty(Linkify.Find("See you in March 2025, maybe 10 people", sent));
         Assert.Equal("123456", OneTimeCode.Find("Your verification code is 123 456"));
         Assert.Null(OneTimeCode.Find("Please confirm order 123456789"));
         Assert.Null(OneTimeCode.Find("Please confirm order 123 4567"));
