@@ -141,7 +141,8 @@ internal sealed partial class MainForm : Form {
         compose.Enabled = send.Enabled = false;
         try {
             var error = await SendToAsync(c, text);
-            if (error == null) compose.Clear();
+            if (error == null && draftOwner == c) compose.Clear();
+            else if (error == null) { drafts.Remove(c.Key); draftsDirty = true; convList.Invalidate(); }   // another conversation was opened meanwhile
             else MessageBox.Show(this, "Couldn't send: " + error, "Pelravia",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
         } finally {

@@ -111,7 +111,7 @@ internal sealed partial class MainForm : Form
         // Only touch Pinned once conversations are loaded; before that it would strip
         // valid pins.
         var keys = history.Conversations.Select(c => c.Key).ToHashSet();
-        if (history.Conversations.Count > 0) state.Pinned.RemoveAll(k => !keys.Contains(k));
+        if (history.Problem is null && history.Conversations.Count > 0) state.Pinned.RemoveAll(k => !keys.Contains(k));
         state.Save();
         UpdateTitle();
     }

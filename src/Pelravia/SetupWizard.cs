@@ -171,7 +171,7 @@ internal sealed class SetupWizard : Form
         Controls.Add(bottom);
 
         recheck.Tick += async (_, _) => { if (!ok[step] && !pairing) await CheckAsync(); };
-        FormClosed += (_, _) => { recheck.Stop(); probe.StopDiscovery(); pinAnswer?.TrySetResult(false); };
+        FormClosed += (_, _) => { checkVersion++; recheck.Stop(); probe.StopDiscovery(); pinAnswer?.TrySetResult(false); };
         Shown += (_, _) => ShowStep(0);
     }
 

@@ -1,3 +1,6 @@
+using System.Reflection;
+using Pelravia.Shared;
+
 namespace Pelravia.Tests;
 
 public class MainWindowTests
@@ -28,5 +31,19 @@ public class MainWindowTests
         list.SelectedIndex = 3;
         Assert.True(PumpUntil(() => chat.Messages.Count > 0 && !chat.Messages.SequenceEqual(first)));
         ReplyPopup.CloseAll();
+    }
+
+    [Fact]
+    public void Pinned_conversations_stay_pinned_while_the_backup_waits_for_its_password()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        using var form = new MainForm(demo: true);
+        var locked = new HistoryData { NeedsPassword = true, Problem = "Your iPhone backup is encrypted: enter its password to see your history." };
+        locked.Conversations.Add(new Conversation { Key = "1:15550101", Title = "Maya Chen", ReplyTo = "+15550101" });   // from a live text
+        typeof(MainForm).GetField("history", Private)!.SetValue(form, locked);
+        var state = (AppState)typeof(MainForm).GetField("state", Private)!.GetValue(form)!;
+        state.Pinned = ["1:15550101", "1:15550102"];
+        typeof(MainForm).GetMethod("SaveState", Private)!.Invoke(form, null);
+        Assert.Equal(["1:15550101", "1:15550102"], state.Pinned);
     }
 }
