@@ -109,9 +109,7 @@ internal static partial class Linkify {
         }
 
         void Date(Match m, DateTime day, bool evening = false) {
-            var time = m.Groups["time"].Success ? ParseTime(m.Groups["time"].Value) : null;
-            if (evening && time?.Hours is >= 7 and <= 11 && !m.Groups["time"].Value.ToLowerInvariant().Contains("m"))
-                time += TimeSpan.FromHours(12); // "tonight at 8" is eight in the evening
+            var time = m.Groups["time"].Success ? ParseTime(m.Groups["time"].Value, evening) : null;
             // Trailing whitespace isn't part of the date, so it neither shows
             // the underline nor becomes part of the link
             var end = m.Length;
@@ -138,7 +136,7 @@ internal static partial class Linkify {
         return from.AddDays(ahead == 0 ? 7 : ahead); // The same weekday means next week's
     }
 
-    private static TimeSpan? ParseTime(string s) {
+    private static TimeSpan? ParseTime(string s, bool evening) {
         s = s.Trim().ToLowerInvariant().Replace(".", "").Replace(" ", "");
         if (s == "noon")
             return new TimeSpan(12, 0, 0);
@@ -155,6 +153,8 @@ internal static partial class Linkify {
             h = 0;
         if (!am && !pm && h is >= 1 and <= 6)
             h += 12; // "lunch at 12" and "meet at 2" are afternoon unless said otherwise
+        if (!am && !pm && evening && h is >= 7 and <= 11)
+            h += 12; // "tonight at 8" is eight in the evening
         return new TimeSpan(h, min, 0);
     }
 
