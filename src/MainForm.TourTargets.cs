@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Net.Http;
 using System.Windows.Forms;
-using static Pelravia.ListStyle;
 using Pelravia.Shared;
 using IO = System.IO.File;
 
