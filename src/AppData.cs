@@ -20,7 +20,7 @@ sealed class AppState
     public int ListWidth { get; set; }
     public int BackupReminderDays { get; set; } = 7;
     public QuietHours Quiet { get; set; } = new();
-    public string Sound { get; set; } = "Windows Notify Messaging.wav";
+    public string Sound { get; set; } = Sounds.Default;
     public bool PopupOn { get; set; } = true;
     public int PopupSeconds { get; set; } = 30;
     public List<string> QuietAllowed { get; set; } = [];

@@ -4,23 +4,23 @@ using System.Text.Json;
 namespace Pelravia;
 
 /// <summary>
-/// The folder password stored encrypted for the Windows account that saved it and readable nowhere
-/// else, so the backup reopens without asking again. The password only comes back when it is the
-/// same folder it was saved for, so pointing the app at a different one still asks.
+/// The backup's key, made from its password, stored encrypted for the Windows account that saved it
+/// and readable nowhere else, so the backup reopens without asking again. The key only comes back
+/// for the same backup folder it was saved for, so pointing the app at a different one still asks.
 /// </summary>
 static class BackupKey
 {
-    private const string File = "backup-key.bin";
+    private const string KeyFile = "backup-key.bin";
     private static readonly byte[] Entropy = "SMSBridge backup key"u8.ToArray();
 
     private sealed record Saved(string Backup, string Key);
 
-    /// <summary>The saved password, or null when nothing is saved or the backup is a different one.</summary>
+    /// <summary>The saved key, or null when nothing is saved or the backup is a different one.</summary>
     public static byte[]? Load(string backup)
     {
         try
         {
-            var bytes = ProtectedData.Unprotect(System.IO.File.ReadAllBytes(Path.Combine(AppData.Dir, File)),
+            var bytes = ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(AppData.Dir, KeyFile)),
                                                 Entropy, DataProtectionScope.CurrentUser);
             var s = JsonSerializer.Deserialize<Saved>(bytes);
             return s is not null && s.Backup == Path.GetFileName(backup) ? Convert.FromBase64String(s.Key) : null;
@@ -32,12 +32,12 @@ static class BackupKey
     {
         Directory.CreateDirectory(AppData.Dir);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(new Saved(Path.GetFileName(backup), Convert.ToBase64String(key)));
-        System.IO.File.WriteAllBytes(Path.Combine(AppData.Dir, File), ProtectedData.Protect(bytes, Entropy, DataProtectionScope.CurrentUser));
+        File.WriteAllBytes(Path.Combine(AppData.Dir, KeyFile), ProtectedData.Protect(bytes, Entropy, DataProtectionScope.CurrentUser));
     }
 
     public static void Forget()
     {
-        try { System.IO.File.Delete(Path.Combine(AppData.Dir, File)); }
+        try { File.Delete(Path.Combine(AppData.Dir, KeyFile)); }
         catch (Exception) { }
     }
 }

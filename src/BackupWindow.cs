@@ -144,10 +144,10 @@ internal sealed class BackupWindow : Form
         bar.Value = Math.Clamp(p, 0, 100);
         remaining.Text = p < 3 || p >= 100 || Elapsed.TotalSeconds <= 5
             ? (p < 100 ? "Working out the time left…" : "")
-            : $"{Left(TimeSpan.FromSeconds(Elapsed.TotalSeconds * (100 - p) / p))}   ({p}%)";
+            : $"{TimeLeft(TimeSpan.FromSeconds(Elapsed.TotalSeconds * (100 - p) / p))}   ({p}%)";
     }
 
-    private static string Left(TimeSpan t) =>
+    private static string TimeLeft(TimeSpan t) =>
         t.TotalSeconds < 60 ? "Less than a minute left"
         : t.TotalMinutes < 1.5 ? "About 1 minute left"
         : $"About {Math.Round(t.TotalMinutes)} minutes left";

@@ -217,7 +217,7 @@ internal sealed class ChatView : Control
         return (r, null, null);
     }
 
-    private int U(double lines) => (int)(body.Height * lines);
+    private int Lines(double lines) => (int)(body.Height * lines);
 
     private int Measure(string s, Font f)
     {
@@ -236,11 +236,11 @@ internal sealed class ChatView : Control
         var anchor = rows.Find(r => r.Top + r.Height > offset);
         int into = anchor == null ? 0 : offset - anchor.Top;
 
-        int width = ClientSize.Width - bar.Width, pad = U(0.6), rad = U(0.9);
-        int max = Math.Max(U(4), width * 7 / 10), photoMax = Math.Min(max, U(13));
+        int width = ClientSize.Width - bar.Width, pad = Lines(0.6);
+        int max = Math.Max(Lines(4), width * 7 / 10), photoMax = Math.Min(max, Lines(13));
         var lastMine = messages.FindLast(m => m.FromMe);
         rows.Clear();
-        int y = U(0.5);
+        int y = Lines(0.5);
         ChatMessage? prev = null;
         foreach (var m in messages)
         {
@@ -248,36 +248,36 @@ internal sealed class ChatView : Control
             if (prev == null || prev.Time.Date != m.Time.Date || (m.Time - prev.Time).TotalHours >= 1)
                 r.Stamp = Stamp(m.Time);
             bool run = prev != null && r.Stamp == null && prev.FromMe == m.FromMe && prev.Sender == m.Sender;
-            y += prev == null || run ? U(0.12) : U(0.45);
+            y += prev == null || run ? Lines(0.12) : Lines(0.45);
             if (r.Stamp != null)
             {
-                r.StampR = new Rectangle(0, y + U(0.3), width, small.Height);
-                y += small.Height + U(0.7);
+                r.StampR = new Rectangle(0, y + Lines(0.3), width, small.Height);
+                y += small.Height + Lines(0.7);
             }
             if (isGroup && !m.FromMe && m.Sender != null && !run)
             {
                 r.Name = m.Sender;
-                r.NameR = new Rectangle(U(0.6) + pad, y, max, small.Height);
-                y += small.Height + U(0.1);
+                r.NameR = new Rectangle(Lines(0.6) + pad, y, max, small.Height);
+                y += small.Height + Lines(0.1);
             }
             if (m.Reactions.Count > 0)
             {
                 r.Reactions = string.Concat(m.Reactions.Select(x => x.Emoji).Distinct())
                               + (m.Reactions.Count > 1 ? " " + m.Reactions.Count : "");
-                y += U(0.9);
+                y += Lines(0.9);
             }
 
-            int Side(int w) => m.FromMe ? width - U(0.6) - w : U(0.6);
+            int Side(int w) => m.FromMe ? width - Lines(0.6) - w : Lines(0.6);
             var files = new List<Attachment>();
             int top = y;
             foreach (var a in m.Attachments)
             {
                 if (!a.IsImage || a.Path == null || thumbs.Failed(a)) { files.Add(a); continue; }
-                var s = thumbs.SizeOf(a) ?? new Size(U(12), U(9));
+                var s = thumbs.SizeOf(a) ?? new Size(Lines(12), Lines(9));
                 double k = Math.Min(1, Math.Min((double)photoMax / s.Width, photoMax * 1.3 / s.Height));
                 int w = Math.Max(1, (int)(s.Width * k)), h = Math.Max(1, (int)(s.Height * k));
                 r.Photos.Add((a, new Rectangle(Side(w), y, w, h)));
-                y += h + U(0.15);
+                y += h + Lines(0.15);
             }
 
             var (pieces, size) = Pieces(m, files, max - 2 * pad);
@@ -288,27 +288,27 @@ internal sealed class ChatView : Control
                 r.Text = new Point(r.Bubble.X + pad, y + pad * 2 / 3);
                 y = r.Bubble.Bottom;
             }
-            else if (r.Photos.Count > 0) y -= U(0.15);
-            r.Body = r.Bubble.IsEmpty && r.Photos.Count == 0 ? new Rectangle(Side(U(2)), y, U(2), 1) : r.Bubble;
+            else if (r.Photos.Count > 0) y -= Lines(0.15);
+            r.Body = r.Bubble.IsEmpty && r.Photos.Count == 0 ? new Rectangle(Side(Lines(2)), y, Lines(2), 1) : r.Bubble;
             foreach (var (_, rect) in r.Photos) r.Body = r.Body.IsEmpty ? rect : Rectangle.Union(r.Body, rect);
 
             if (r.Reactions != null)
             {
-                int w = Measure(r.Reactions, body) + U(0.8), h = body.Height + U(0.3);
+                int w = Measure(r.Reactions, body) + Lines(0.8), h = body.Height + Lines(0.3);
                 int x = m.FromMe ? r.Body.X - w / 2 : r.Body.Right - w / 2;
-                r.ReactR = new Rectangle(Math.Max(0, Math.Min(x, width - w)), top - U(0.9), w, h);
+                r.ReactR = new Rectangle(Math.Max(0, Math.Min(x, width - w)), top - Lines(0.9), w, h);
             }
             if (m == lastMine && Receipt(m) is { } status)
             {
                 r.Status = status;
-                r.StatusR = new Rectangle(0, y + U(0.1), width - U(0.6) - U(0.2), small.Height);
-                y += small.Height + U(0.15);
+                r.StatusR = new Rectangle(0, y + Lines(0.1), width - Lines(0.6) - Lines(0.2), small.Height);
+                y += small.Height + Lines(0.15);
             }
             r.Height = y - r.Top;
             rows.Add(r);
             prev = m;
         }
-        total = y + U(0.6);
+        total = y + Lines(0.6);
         view = ClientSize.Height;
 
         bar.Maximum = Math.Max(0, total - 1);
@@ -399,7 +399,7 @@ internal sealed class ChatView : Control
     {
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        int rad = U(0.9);
+        int rad = Lines(0.9);
         Rectangle At(Rectangle r) { r.Y -= offset; return r; }
         foreach (var r in rows)
         {
@@ -407,7 +407,7 @@ internal sealed class ChatView : Control
             bool mine = r.M.FromMe, lit = r.M == highlight;
             if (lit)
                 using (var b = new SolidBrush(Theme.SelectedRow))
-                    g.FillRectangle(b, At(new Rectangle(0, r.Body.Y - U(0.3), ClientSize.Width, r.Body.Height + U(0.6))));
+                    g.FillRectangle(b, At(new Rectangle(0, r.Body.Y - Lines(0.3), ClientSize.Width, r.Body.Height + Lines(0.6))));
             if (r.Stamp != null)
                 TextRenderer.DrawText(g, r.Stamp, small, At(r.StampR), Theme.Meta, Plain | TextFormatFlags.HorizontalCenter);
             if (r.Name != null)
@@ -453,7 +453,7 @@ internal sealed class ChatView : Control
     /// <summary>A small pushpin beside the message, on the side facing the middle.</summary>
     private void DrawPin(Graphics g, Rectangle body, bool mine)
     {
-        int s = U(0.45), x = mine ? body.X - U(0.6) : body.Right + U(0.6), y = body.Y + U(0.3);
+        int s = Lines(0.45), x = mine ? body.X - Lines(0.6) : body.Right + Lines(0.6), y = body.Y + Lines(0.3);
         using var pen = new Pen(Theme.Meta, Math.Max(1, s / 3f));
         g.DrawLine(pen, x, y + s, x - s / 2, y + s * 3);
         using var b = new SolidBrush(Theme.MatchText);

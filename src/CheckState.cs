@@ -1,5 +1,3 @@
-using Shared = Pelravia.Shared;
-
 namespace Pelravia;
 
 enum CheckState { Ok, Action, Problem, Working }

@@ -116,7 +116,7 @@ internal static class CloudBackup
 
     public static Contents Collect(HistoryData h)
     {
-        var c = new Contents
+        return new Contents
         {
             Created = DateTime.Now,
             Pc = Environment.MachineName,
@@ -138,7 +138,6 @@ internal static class CloudBackup
                 .Where(x => File.Exists(x.path))
                 .ToDictionary(x => x.f, x => File.ReadAllText(x.path)),
         };
-        return c;
     }
 
     static byte[] Encrypt(Contents contents, byte[] salt, byte[] key)

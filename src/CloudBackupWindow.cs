@@ -148,7 +148,7 @@ internal sealed class CloudBackupWindow : Form
         settings = CloudBackup.LoadSettings();
         folder.Text = settings.Folder ?? "";
         daily.Checked = settings.Daily;
-        Refresh_();
+        UpdateState();
     }
 
     private void SetFolder(string path)
@@ -156,10 +156,10 @@ internal sealed class CloudBackupWindow : Form
         settings.Folder = path;
         CloudBackup.SaveSettings(settings);
         folder.Text = path;
-        Refresh_();
+        UpdateState();
     }
 
-    private void Refresh_()
+    private void UpdateState()
     {
         bool hasKey = CloudBackup.HasKey;
         passwordState.Text = hasKey
@@ -173,7 +173,7 @@ internal sealed class CloudBackupWindow : Form
             ? (settings.Folder == null
                 ? "Pick a folder and a password, then click Back up now."
                 : "No backup yet.")
-            : $"Last backup: {settings.LastBackup:dddd, MMM d, h:mm tt}. Pelravia keeps the newest 7 from this PC.";
+            : $"Last backup: {settings.LastBackup:dddd, MMM d, h:mm tt}. Pelravia keeps the newest {CloudBackup.KeepPerPc} from this PC.";
     }
 
     private async Task SetPasswordAsync()
@@ -195,7 +195,7 @@ internal sealed class CloudBackupWindow : Form
         pw1.Clear();
         pw2.Clear();
         setPassword.Enabled = true;
-        Refresh_();
+        UpdateState();
     }
 
     private async Task BackUpNowAsync()
@@ -211,14 +211,14 @@ internal sealed class CloudBackupWindow : Form
             settings.LastBackup = DateTime.Now;
             settings.LastProblem = null;
             CloudBackup.SaveSettings(settings);
-            Refresh_();
+            UpdateState();
             status.Text += $"  Saved {messages:N0} messages ({new FileInfo(path).Length / 1024d / 1024d:F1} MB).";
         }
         catch (Exception ex)
         {
             settings.LastProblem = ex.Message;
             CloudBackup.SaveSettings(settings);
-            Refresh_();
+            UpdateState();
         }
         backUpNow.Enabled = true;
     }
@@ -294,7 +294,7 @@ internal sealed class CloudBackupWindow : Form
         Text = t,
         AutoSize = true,
         MaximumSize = new Size(500, 0),
-        Margin = new Padding(0, top, 0, bold ? 4 : 4),
+        Margin = new Padding(0, top, 0, 4),
         Font = bold ? new Font("Segoe UI Semibold", 10.5f) : Font,
     };
 }

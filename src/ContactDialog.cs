@@ -97,7 +97,7 @@ internal sealed class ContactDialog : Form
                 VCard(first.Text.Trim(), last.Text.Trim(), address),
                 QRCodeGenerator.ECCLevel.M)).GetGraphic(8);
         var old = qr.Image;
-        using var ms = new System.IO.MemoryStream(png);
+        using var ms = new MemoryStream(png);
         qr.Image = new Bitmap(ms);
         old?.Dispose();
     }

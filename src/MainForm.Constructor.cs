@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
         this.demo = demo;
         this.openSetup = openSetup;
         this.startHidden = startHidden;
-        var on = new eg { aud = this, startHidden = startHidden, openSetup = openSetup, demo = demo };
+        var on = new Handlers { form = this, startHidden = startHidden, openSetup = openSetup, demo = demo };
         state = AppState.Load();
         phoneContacts = PhoneContacts.Load();
         if (phoneContacts.Names.Count > 0)
@@ -392,38 +392,38 @@ internal sealed partial class MainForm : Form
         };
         header.Resize += (_, _) => PlaceHeaderButtons();
         header.Paint += (_, _) => PlaceHeaderButtons();
-        header.Paint += on.awk;
+        header.Paint += on.PaintHeaderAvatar;
         PlaceHeaderButtons();
-        saveContact.Click += on.awl;
+        saveContact.Click += on.SaveContactClicked;
 
         convList.DrawItem += DrawConversation;
-        convList.Resize += on.awm;
-        convList.MouseDown += on.awn;
-        convList.SelectedIndexChanged += on.awo;
-        searchTimer.Tick += on.awp;
-        search.TextChanged += on.awq;
-        search.KeyDown += on.awr;
+        convList.Resize += on.ConversationListResized;
+        convList.MouseDown += on.ConversationListMouseDown;
+        convList.SelectedIndexChanged += on.ConversationSelected;
+        searchTimer.Tick += on.SearchTimerTick;
+        search.TextChanged += on.SearchTextChanged;
+        search.KeyDown += on.SearchKeyDown;
         noResults.BringToFront();
 
-        send.Click += on.aws;
-        emoji.Click += on.awt;
-        newText.Click += on.awu;
-        compose.TextChanged += on.awv;
-        compose.Resize += on.aww;
-        compose.TextChanged += on.awx;
-        draftTimer.Tick += on.awy;
+        send.Click += on.SendClicked;
+        emoji.Click += on.EmojiClicked;
+        newText.Click += on.NewTextClicked;
+        compose.TextChanged += on.ComposeTextChanged;
+        compose.Resize += on.ComposeResized;
+        compose.TextChanged += on.KeepDraft;
+        draftTimer.Tick += on.DraftTimerTick;
         draftTimer.Start();
-        FormClosing += on.awz;
-        compose.KeyDown += on.axa;
+        FormClosing += on.SaveDraftsOnClosing;
+        compose.KeyDown += on.ComposeKeyDown;
 
         BuildControls(on);
-        tray.MouseClick += on.axf;
-        tray.BalloonTipClicked += on.axg;
-        tray.BalloonTipClosed += on.axh;
-        FormClosing += on.axi;
-        Activated += on.axj;
-        Shown += on.axk;
-        FormClosed += on.axn;
+        tray.MouseClick += on.TrayMouseClick;
+        tray.BalloonTipClicked += on.BalloonClicked;
+        tray.BalloonTipClosed += on.BalloonClosed;
+        FormClosing += on.HideToTrayOnClosing;
+        Activated += on.FormActivated;
+        Shown += on.FormShown;
+        FormClosed += on.CleanUpOnClosed;
 
         ShowConversation(null, null, true);
     }
@@ -437,9 +437,9 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>The constructor's event handlers hold the window and how it was started.</summary>
-    private sealed partial class eg
+    private sealed partial class Handlers
     {
-        internal MainForm aud = null!;
+        internal MainForm form = null!;
         internal bool startHidden, openSetup, demo;
     }
 }

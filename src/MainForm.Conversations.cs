@@ -72,15 +72,15 @@ internal sealed partial class MainForm : Form
             // Only messages newer than everything we had before the sync count. Opening
             // this window is what makes "seen" that far, so comparing against the future
             // LastSeen would skip a damaged row stamped a moment earlier.
-            var takeover = !t.IsNew && first && wasLastSeen != default && t.Time > wasLastSeen;
-            if ((t.IsNew || takeover) && !looking) conv.Unread++;
+            var newSinceLastSeen = !t.IsNew && first && wasLastSeen != default && t.Time > wasLastSeen;
+            if ((t.IsNew || newSinceLastSeen) && !looking) conv.Unread++;
             if (t.IsNew && state.AutoReply.ShouldReply(conv, t.Text)
                         && !autoReplyTo.Any(x => x.Item1 == conv)) autoReplyTo.Add((conv, t.Text));
             if (!t.IsNew || looking) continue;
-            var del = quiet && !ComesThroughQuiet(conv.Key);
+            var hushed = quiet && !ComesThroughQuiet(conv.Key);
             if (IsMuted(conv.Key)) continue;
-            if (!del) sound = true;
-            if (!winQuiet && (!del || !state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
+            if (!hushed) sound = true;
+            if (!winQuiet && (!hushed || !state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
         }
         if (sound && !winQuiet) Sounds.Play(state.Sound);
         if (autoReplyTo.Count > 0)
@@ -199,7 +199,7 @@ internal sealed partial class MainForm : Form
             ShowConversation(found[0].Conv, found[0].Match, false);
         }
         else if (q.Length > 0 && at >= 0 && found[at].Match is { } match
-                 && (searchJumped.Item1 != current || searchJumped.Item2 != q))
+                 && (searchJumped.convo != current || searchJumped.text != q))
         {
             // Only jump to the match once per search, so scrolling away stays put.
             chat.Highlight(match);

@@ -314,25 +314,25 @@ internal sealed partial class MainForm : Form
         TextRenderer.DrawText(g, stamp, bodyFont, new Point(r.Right - stampSize.Width - 10, r.Y + 7 + (titleFont.Height - bodyFont.Height) / 2 + 1), Theme.Meta);
         bool pinned = search.Text.Length == 0 && state.Pinned.Contains(conv.Key);
         bool muted = IsMuted(conv.Key);
-        int rightReserve = stampSize.Width + 34 + (pinned ? st(24) : 0) + (muted ? st(20) : 0);
+        int rightReserve = stampSize.Width + 34 + (pinned ? Scaled(24) : 0) + (muted ? Scaled(20) : 0);
         // A muted bell before the time (and before the pin, if any) for muted conversations.
         if (muted)
         {
-            int ms = st(16);
+            int ms = Scaled(16);
             mutedIcon ??= Icons.Draw("muted", ms, Icons.Style.Line, Theme.SubText, false);
-            int mx = r.Right - stampSize.Width - 14 - (pinned ? st(24) : 0) - ms - 2;
+            int mx = r.Right - stampSize.Width - 14 - (pinned ? Scaled(24) : 0) - ms - 2;
             g.DrawImage(mutedIcon, mx, r.Y + 7 + (titleFont.Height - ms) / 2);
         }
         if (pinned) // a pin just before the time for pinned conversations, hidden while searching
         {
-            int ps = st(20);
+            int ps = Scaled(20);
             if (listPin == null || listPin.Width != ps || listPinDark != Theme.Dark) { listPin?.Dispose(); listPin = Icons.Draw("pin", ps, Icons.Style.Glossy, Theme.Text, Theme.Dark); listPinDark = Theme.Dark; }
             g.DrawImage(listPin, r.Right - stampSize.Width - 14 - ps, r.Y + 7 + (titleFont.Height - ps) / 2);
         }
 
         int av = AvatarSize;
         g.DrawImage(Avatars.For(conv, history, av), r.X + 16, r.Y + (r.Height - av) / 2);
-        int left = r.X + 16 + av + st(10);
+        int left = r.X + 16 + av + Scaled(10);
         var title = conv.Title + (conv.IsGroup ? "  (group)" : "");
         TextRenderer.DrawText(g, title, titleFont, new Rectangle(left, r.Y + 7, r.Right - left - rightReserve + 18, titleFont.Height + 2), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
@@ -363,7 +363,7 @@ internal sealed partial class MainForm : Form
         using var line = new Pen(Theme.RowLine); g.DrawLine(line, left, r.Bottom - 1, r.Right, r.Bottom - 1);
     }
 
-    int HeaderAvatarSize => Math.Min(st(36), header.Height - st(14));
-    int AvatarSize => Math.Min(st(40), convList.ItemHeight - st(10));
-    int st(int logical) => LogicalToDeviceUnits(logical);
+    int HeaderAvatarSize => Math.Min(Scaled(36), header.Height - Scaled(14));
+    int AvatarSize => Math.Min(Scaled(40), convList.ItemHeight - Scaled(10));
+    int Scaled(int logical) => LogicalToDeviceUnits(logical);
 }

@@ -2,281 +2,281 @@ namespace Pelravia;
 
 internal sealed partial class MainForm
 {
-	private sealed partial class eg
+	private sealed partial class Handlers
 	{
-		internal void awk(object? sender, System.Windows.Forms.PaintEventArgs e)
+		internal void PaintHeaderAvatar(object? sender, PaintEventArgs e)
 		{
-			if (aud.current == null)
+			if (form.current == null)
 			{
 				return;
 			}
-			int size = aud.HeaderAvatarSize;
-			e.Graphics.DrawImage(Avatars.For(aud.current, aud.history, size), aud.LogicalToDeviceUnits(14), (aud.header.Height - size) / 2);
+			int size = form.HeaderAvatarSize;
+			e.Graphics.DrawImage(Avatars.For(form.current, form.history, size), form.LogicalToDeviceUnits(14), (form.header.Height - size) / 2);
 		}
 
-		internal void awl(object? sender, System.EventArgs e)
+		internal void SaveContactClicked(object? sender, EventArgs e)
 		{
-			if (aud.current?.ReplyTo != null)
+			if (form.current?.ReplyTo != null)
 			{
-				aud.SaveContact(aud.current.ReplyTo, aud.current.Title);
+				form.SaveContact(form.current.ReplyTo, form.current.Title);
 			}
 		}
 
-		internal void awm(object? sender, System.EventArgs e)
+		internal void ConversationListResized(object? sender, EventArgs e)
 		{
-			aud.convList.Invalidate();
+			form.convList.Invalidate();
 		}
 
-		internal void awn(object? sender, System.Windows.Forms.MouseEventArgs e)
+		internal void ConversationListMouseDown(object? sender, MouseEventArgs e)
 		{
-			if (e.Button == System.Windows.Forms.MouseButtons.Right)
+			if (e.Button == MouseButtons.Right)
 			{
-				int index = aud.convList.IndexFromPoint(e.Location);
+				int index = form.convList.IndexFromPoint(e.Location);
 				if (index >= 0)
 				{
-					aud.convList.SelectedIndex = index;
+					form.convList.SelectedIndex = index;
 				}
 			}
 		}
 
-		internal void awo(object? sender, System.EventArgs e)
+		internal void ConversationSelected(object? sender, EventArgs e)
 		{
-			if (!aud.suppressSelect)
+			if (!form.suppressSelect)
 			{
-				if (aud.convList.SelectedItem is Entry entry)
+				if (form.convList.SelectedItem is Entry entry)
 				{
-					aud.ShowConversation(entry.Conv, entry.Match, true);
+					form.ShowConversation(entry.Conv, entry.Match, true);
 				}
 			}
 		}
 
-		internal void awp(object? sender, System.EventArgs e)
+		internal void SearchTimerTick(object? sender, EventArgs e)
 		{
-			aud.searchTimer.Stop();
-			aud.RefreshList();
+			form.searchTimer.Stop();
+			form.RefreshList();
 		}
 
-		internal void awq(object? sender, System.EventArgs e)
+		internal void SearchTextChanged(object? sender, EventArgs e)
 		{
-			aud.searchTimer.Stop();
-			aud.searchTimer.Start();
+			form.searchTimer.Stop();
+			form.searchTimer.Start();
 		}
 
-		internal void awr(object? sender, System.Windows.Forms.KeyEventArgs e)
+		internal void SearchKeyDown(object? sender, KeyEventArgs e)
 		{
-			if (e.KeyCode == System.Windows.Forms.Keys.Escape)
+			if (e.KeyCode == Keys.Escape)
 			{
-				aud.search.Clear();
+				form.search.Clear();
 				e.SuppressKeyPress = true;
 			}
-			else if (e.KeyCode == System.Windows.Forms.Keys.Down && aud.convList.Items.Count > 0)
+			else if (e.KeyCode == Keys.Down && form.convList.Items.Count > 0)
 			{
-				aud.convList.Focus();
+				form.convList.Focus();
 				e.SuppressKeyPress = true;
 			}
 		}
 
-		internal async void aws(object? sender, System.EventArgs e)
+		internal async void SendClicked(object? sender, EventArgs e)
 		{
-			aud.StopDictation(true);
-			await aud.SendAsync();
+			form.StopDictation(true);
+			await form.SendAsync();
 		}
 
-		internal void awt(object? sender, System.EventArgs e)
+		internal void EmojiClicked(object? sender, EventArgs e)
 		{
-			aud.OpenEmojiPanel();
+			form.OpenEmojiPanel();
 		}
 
-		internal void awu(object? sender, System.EventArgs e)
+		internal void NewTextClicked(object? sender, EventArgs e)
 		{
-			aud.StartNewText();
+			form.StartNewText();
 		}
 
-		internal void awv(object? sender, System.EventArgs e)
+		internal void ComposeTextChanged(object? sender, EventArgs e)
 		{
-			aud.FitCompose();
+			form.FitCompose();
 		}
 
-		internal void aww(object? sender, System.EventArgs e)
+		internal void ComposeResized(object? sender, EventArgs e)
 		{
-			if (aud.compose.Width != aud.composeWidth)
+			if (form.compose.Width != form.composeWidth)
 			{
-				aud.composeWidth = aud.compose.Width;
-				aud.FitCompose();
+				form.composeWidth = form.compose.Width;
+				form.FitCompose();
 			}
 		}
 
-		internal void awx(object? sender, System.EventArgs e)
+		internal void KeepDraft(object? sender, EventArgs e)
 		{
-			if (aud.loadingDraft || aud.draftOwner == null)
+			if (form.loadingDraft || form.draftOwner == null)
 			{
 				return;
 			}
-			bool hadDraft = aud.drafts.ContainsKey(aud.draftOwner.Key);
-			if (aud.compose.Text.Trim().Length > 0)
+			bool hadDraft = form.drafts.ContainsKey(form.draftOwner.Key);
+			if (form.compose.Text.Trim().Length > 0)
 			{
-				aud.drafts[aud.draftOwner.Key] = aud.compose.Text;
+				form.drafts[form.draftOwner.Key] = form.compose.Text;
 			}
 			else
 			{
-				aud.drafts.Remove(aud.draftOwner.Key);
+				form.drafts.Remove(form.draftOwner.Key);
 			}
-			aud.draftsDirty = true;
-			if (hadDraft != aud.drafts.ContainsKey(aud.draftOwner.Key))
+			form.draftsDirty = true;
+			if (hadDraft != form.drafts.ContainsKey(form.draftOwner.Key))
 			{
-				aud.convList.Invalidate();
+				form.convList.Invalidate();
 			}
 		}
 
-		internal void awy(object? sender, System.EventArgs e)
+		internal void DraftTimerTick(object? sender, EventArgs e)
 		{
-			aud.SaveDrafts();
+			form.SaveDrafts();
 		}
 
-		internal void awz(object? sender, System.Windows.Forms.FormClosingEventArgs e)
+		internal void SaveDraftsOnClosing(object? sender, FormClosingEventArgs e)
 		{
-			aud.SaveDrafts();
+			form.SaveDrafts();
 		}
 
-		internal async void axa(object? sender, System.Windows.Forms.KeyEventArgs e)
+		internal async void ComposeKeyDown(object? sender, KeyEventArgs e)
 		{
-			if (e.KeyCode == System.Windows.Forms.Keys.Enter && !e.Shift)
-			{
-				e.SuppressKeyPress = true;
-				aud.StopDictation(true);
-				await aud.SendAsync();
-			}
-			else if (e.KeyCode == System.Windows.Forms.Keys.Escape && aud.listening)
+			if (e.KeyCode == Keys.Enter && !e.Shift)
 			{
 				e.SuppressKeyPress = true;
-				aud.StopDictation(true);
+				form.StopDictation(true);
+				await form.SendAsync();
 			}
-		}
-
-		internal void axb(object? sender, System.EventArgs e)
-		{
-			aud.ShowFromTray();
-		}
-
-		internal async void axc(object? sender, System.EventArgs e)
-		{
-			await aud.RunSetupAsync(false);
-		}
-
-		internal void axd(object? sender, System.EventArgs e)
-		{
-			aud.ShowFromTray();
-			aud.ShowLicense("Paste the license key from your purchase email, then click Activate.");
-		}
-
-		internal void axe(object? sender, System.EventArgs e)
-		{
-			aud.ExitApp();
-		}
-
-		internal void axf(object? sender, System.Windows.Forms.MouseEventArgs e)
-		{
-			if (e.Button == System.Windows.Forms.MouseButtons.Left)
+			else if (e.KeyCode == Keys.Escape && form.listening)
 			{
-				aud.ShowFromTray();
+				e.SuppressKeyPress = true;
+				form.StopDictation(true);
 			}
 		}
 
-		internal void axg(object? sender, System.EventArgs e)
+		internal void TrayOpen(object? sender, EventArgs e)
 		{
-			aud.ShowFromTray();
-			if (aud.pendingBackupOffer)
+			form.ShowFromTray();
+		}
+
+		internal async void TraySetup(object? sender, EventArgs e)
+		{
+			await form.RunSetupAsync(false);
+		}
+
+		internal void TrayEnterLicenseKey(object? sender, EventArgs e)
+		{
+			form.ShowFromTray();
+			form.ShowLicense("Paste the license key from your purchase email, then click Activate.");
+		}
+
+		internal void TrayExit(object? sender, EventArgs e)
+		{
+			form.ExitApp();
+		}
+
+		internal void TrayMouseClick(object? sender, MouseEventArgs e)
+		{
+			if (e.Button == MouseButtons.Left)
 			{
-				aud.pendingBackupOffer = false;
-				aud.OfferBackup();
+				form.ShowFromTray();
 			}
-			if (aud.licenseBalloon)
+		}
+
+		internal void BalloonClicked(object? sender, EventArgs e)
+		{
+			form.ShowFromTray();
+			if (form.pendingBackupOffer)
 			{
-				aud.licenseBalloon = false;
-				aud.ShowLicense(null);
+				form.pendingBackupOffer = false;
+				form.OfferBackup();
+			}
+			if (form.licenseBalloon)
+			{
+				form.licenseBalloon = false;
+				form.ShowLicense(null);
 			}
 		}
 
-		internal void axh(object? sender, System.EventArgs e)
+		internal void BalloonClosed(object? sender, EventArgs e)
 		{
-			aud.pendingBackupOffer = false;
-			aud.licenseBalloon = false;
+			form.pendingBackupOffer = false;
+			form.licenseBalloon = false;
 		}
 
-		internal void axi(object? sender, System.Windows.Forms.FormClosingEventArgs e)
+		internal void HideToTrayOnClosing(object? sender, FormClosingEventArgs e)
 		{
-			if (!aud.exiting && e.CloseReason == System.Windows.Forms.CloseReason.UserClosing)
+			if (!form.exiting && e.CloseReason == CloseReason.UserClosing)
 			{
 				e.Cancel = true;
-				aud.Hide();
-				if (!aud.toldAboutTray)
+				form.Hide();
+				if (!form.toldAboutTray)
 				{
-					aud.toldAboutTray = true;
-					aud.tray.ShowBalloonTip(5000, "Pelravia is still running", "New texts will pop up in the corner. Right-click the icon to exit.", System.Windows.Forms.ToolTipIcon.None);
+					form.toldAboutTray = true;
+					form.tray.ShowBalloonTip(5000, "Pelravia is still running", "New texts will pop up in the corner. Right-click the icon to exit.", ToolTipIcon.None);
 				}
 			}
 		}
 
-		internal void axj(object? sender, System.EventArgs e)
+		internal void FormActivated(object? sender, EventArgs e)
 		{
-			if (aud.current != null && aud.current.Unread > 0)
+			if (form.current != null && form.current.Unread > 0)
 			{
-				aud.current.Unread = 0;
-				aud.SaveState();
-				aud.convList.Invalidate();
+				form.current.Unread = 0;
+				form.SaveState();
+				form.convList.Invalidate();
 			}
 		}
 
-		internal async void axk(object? sender, System.EventArgs e)
+		internal async void FormShown(object? sender, EventArgs e)
 		{
 			if (startHidden)
 			{
-				aud.ShowInTaskbar = true;   // before Hide: Mono shows a hidden form again when this recreates its window
-				aud.Hide();
-				aud.Opacity = 1.0;
+				form.ShowInTaskbar = true;   // before Hide: Mono shows a hidden form again when this recreates its window
+				form.Hide();
+				form.Opacity = 1.0;
 			}
 			else if (openSetup || !demo && !SetupWizard.Done)
 			{
-				await aud.RunSetupAsync(true);
+				await form.RunSetupAsync(true);
 			}
-			await aud.LoadHistoryAsync();
-			aud.UpdateQuietStatus();
-			aud.PhoneLoopAsync();
-			aud.scheduleTimer.Start();
+			await form.LoadHistoryAsync();
+			form.UpdateQuietStatus();
+			form.PhoneLoopAsync();
+			form.scheduleTimer.Start();
 			if (!demo)
 			{
-				aud.backupTimer.Tick += axl;
-				aud.backupTimer.Start();
-				aud.WatchUsb();
+				form.backupTimer.Tick += CheckScheduledTick;
+				form.backupTimer.Start();
+				form.WatchUsb();
 			}
-			aud.cloudTimer.Tick += axm;
-			aud.cloudTimer.Start();
-			await aud.StartupAsync();
+			form.cloudTimer.Tick += CloudTimerTick;
+			form.cloudTimer.Start();
+			await form.StartupAsync();
 		}
 
-		internal async void axl(object? sender, System.EventArgs e)
+		internal async void CheckScheduledTick(object? sender, EventArgs e)
 		{
-			await aud.CheckScheduledAsync();
+			await form.CheckScheduledAsync();
 		}
 
-		internal async void axm(object? sender, System.EventArgs e)
+		internal async void CloudTimerTick(object? sender, EventArgs e)
 		{
-			if (!aud.exiting)
+			if (!form.exiting)
 			{
-				await aud.DailyCloudBackupAsync();
-				await aud.CheckForNewBackupAsync();
+				await form.DailyCloudBackupAsync();
+				await form.CheckForNewBackupAsync();
 			}
 		}
 
-		internal async void axn(object? sender, System.Windows.Forms.FormClosedEventArgs e)
+		internal async void CleanUpOnClosed(object? sender, FormClosedEventArgs e)
 		{
-			aud.tray.Visible = false;
+			form.tray.Visible = false;
 			ReplyPopup.CloseAll();
-			aud.usbWatcher?.Stop();
+			form.usbWatcher?.Stop();
 			AttachmentFiles.Cleanup();
-			if (aud.link != null)
+			if (form.link != null)
 			{
-				await aud.link.DisposeAsync();
+				await form.link.DisposeAsync();
 			}
 		}
 	}

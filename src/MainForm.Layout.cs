@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
     private void RestoreWindowLayout()
     {
         int[] b = state.WindowBounds;
-        if (b is { Length: 4 } && b[2] >= LoadMore && b[3] >= 350)
+        if (b is { Length: 4 } && b[2] >= 500 && b[3] >= 350)
         {
             var r = new Rectangle(b[0], b[1], b[2], b[3]);
             if (Screen.AllScreens.Any(s =>
@@ -210,7 +210,7 @@ internal sealed partial class MainForm : Form
         RestyleIconButton(appearanceTop, "palette", IconSize);
         RestyleIconButton(csvTop, "csv", IconSize);
         Image? oldBrand = brandIcon.Image;
-        brandIcon.Image = AppIcon.Draw(st(42));
+        brandIcon.Image = AppIcon.Draw(Scaled(42));
         oldBrand?.Dispose();
         RestyleIconButton(micButton, "mic", IconSize);
         SetMicIcon(listening ? "miclive" : "mic");
@@ -224,9 +224,9 @@ internal sealed partial class MainForm : Form
         RestyleIconButton(pinsButton, "pin", IconSize);
         RestyleIconButton(saveContact, "contact", IconSize, "Save Contact");
         foreach (IconButton b in new[] { findButton, exportButton, csvButton, pinsButton, saveContact })
-            b.Height = st(46);
-        brand.Height = st(62);
-        brandIcon.Width = st(48);
+            b.Height = Scaled(46);
+        brand.Height = Scaled(62);
+        brandIcon.Width = Scaled(48);
         PlaceHeaderButtons();
         UpdateMinimumSize();
     }
@@ -376,7 +376,7 @@ internal sealed partial class MainForm : Form
         // Several lines of blank space up top, so whatever is typed is what reads first.
         string bodyText = "\n\n\n---\n"
             + $"Pelravia {version}, {Environment.OSVersion.VersionString}";
-        string mailto = $"mailto:{"feedback@support.example"}?subject={Uri.EscapeDataString("Pelravia feedback")}&body={Uri.EscapeDataString(bodyText)}";
+        string mailto = $"mailto:feedback@support.example?subject={Uri.EscapeDataString("Pelravia feedback")}&body={Uri.EscapeDataString(bodyText)}";
         try
         {
             ShellCompat.Open(mailto);

@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
             StartPosition = FormStartPosition.CenterScreen;
     }
 
-    private MainForm BuildControls(eg on)
+    private MainForm BuildControls(Handlers on)
     {
         SuspendLayout();
 
@@ -44,13 +44,13 @@ internal sealed partial class MainForm : Form
         trayMenu.Opening += (_, _) =>
         {
             trayMenu.Items.Clear();
-            trayMenu.Items.Add("Open Pelravia", null, on.axb);
-            trayMenu.Items.Add("Setup…", null, on.axc);
+            trayMenu.Items.Add("Open Pelravia", null, on.TrayOpen);
+            trayMenu.Items.Add("Setup…", null, on.TraySetup);
             trayMenu.Items.Add(StartWithWindowsItem());
             if (licensing!.Status.Kind != LicenseKind.Licensed)
-                trayMenu.Items.Add("Enter license key…", null, on.axd);
+                trayMenu.Items.Add("Enter license key…", null, on.TrayEnterLicenseKey);
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add("Exit", null, on.axe);
+            trayMenu.Items.Add("Exit", null, on.TrayExit);
         };
         tray.ContextMenuStrip = trayMenu;
 

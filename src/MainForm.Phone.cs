@@ -170,7 +170,7 @@ sealed partial class MainForm : Form
         // A live text older than the backup (and older than its newest text) was
         // on the phone when the backup was taken; if the backup doesn't have it,
         // it was deleted on the iPhone.
-        var backupGoneQuiet = !demo && history.BackupTime is not null && history.Problem is null
+        var backupUsable = !demo && history.BackupTime is not null && history.Problem is null
             && !history.NeedsPassword && history.Conversations.Count > 0;
         var lastTouched = history.Conversations.SelectMany(c => c.Messages)
             .Where(m => !m.Live).Select(m => m.Time).DefaultIfEmpty(DateTime.MinValue).Max();
@@ -180,7 +180,7 @@ sealed partial class MainForm : Form
             var c = FindOrCreate(e.Key, e.Address, e.Title);
             // The backup may already hold this exact text.
             if (c.Messages.Any(m => !m.Live && LiveStore.SameText(m, e.FromMe, e.Text, e.Time))) continue;
-            if (backupGoneQuiet && e.Time < fence)
+            if (backupUsable && e.Time < fence)
             {
                 dropped.Add(e);
                 if (c.Messages.Count == 0) history.Conversations.Remove(c);   // FindOrCreate made it for this text alone
@@ -280,7 +280,7 @@ sealed partial class MainForm : Form
     }
     async Task AskBackupPasswordAsync()
     {
-        var backup = history.BackupPath!;
+        var backup = history.BackupPath;
         if (backup is null || demo) return;
         while (true)
         {

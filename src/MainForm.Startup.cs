@@ -7,7 +7,7 @@ namespace Pelravia;
 /// <summary>Main window: conversation list, transcript, and composer.</summary>
 sealed partial class MainForm : Form
 {
-	private async System.Threading.Tasks.Task StartupAsync()
+	private async Task StartupAsync()
 	{
 		if (!demo && ArgAfter("--test-archive-real") is { } terms)
 		{
@@ -123,7 +123,7 @@ sealed partial class MainForm : Form
 		if (args.Contains("--test-template-mic")) BeginInvoke(TestTemplateMicStep);
 		if (args.Contains("--test-popup-code"))
 			new ReplyPopup("code", "72975", "Your Demo Bank verification code is 482913. Don't share it with anyone.", true,
-				_ => System.Threading.Tasks.Task.FromResult<string?>(null), () => { }).ShowInCorner();
+				_ => Task.FromResult<string?>(null), () => { }).ShowInCorner();
 		if (args.Contains("--test-mute") && history.Conversations.Count > 2)
 		{
 			SetMuted(history.Conversations[2], TimeSpan.FromHours(1));
@@ -160,18 +160,18 @@ sealed partial class MainForm : Form
 		if (args.Contains("--test-send-expired") && current != null) BeginInvoke(TestSendExpiredStep);
 		if (args.Contains("--test-popup"))
 			new ReplyPopup("sample", "Maya Chen", "Are we still on for dinner tonight? I can pick you up around 7.", true,
-				_ => System.Threading.Tasks.Task.FromResult<string?>(null), () => { }).ShowInCorner();
+				_ => Task.FromResult<string?>(null), () => { }).ShowInCorner();
 		var tourStep = ArgAfter("--test-tour");
 		if (tourStep != null) StartTour()?.GoTo(int.Parse(tourStep) - 1);
 		if (args.Contains("--test-csv-window")) BeginInvoke(TestCsvWindowStep);
 		var menuShot = ArgAfter("--test-menu");
 		if (menuShot != null)
 		{
-			await System.Threading.Tasks.Task.Delay(1500);
+			await Task.Delay(1500);
 			var shotMenu = new ContextMenuStrip();
 			FillMainMenu(shotMenu);
 			shotMenu.Show(menuButton, new Point(0, menuButton.Height));
-			await System.Threading.Tasks.Task.Delay(LoadMore);
+			await Task.Delay(500);
 			using (var shot = new Bitmap(shotMenu.Width, shotMenu.Height))
 			{
 				shotMenu.DrawToBitmap(shot, new Rectangle(Point.Empty, shotMenu.Size));

@@ -64,8 +64,8 @@ internal sealed partial class MainForm : Form
             new TourStep(TourPinDialog, "Search your pinned messages",
                 "Type in the box to find a pinned message: words from it, a name, or \"you\" for your own. Double-click " +
                 "one (or Go to message) to open it in its conversation; Unpin takes it off the list.",
-                tourShowPinDialog,
-                tourHidePinDialog),
+                ShowTourPinDialog,
+                HideTourPinDialog),
             new TourStep(() => templatesTop, "Templates",
                 "Save texts you send often and insert them with one click."),
             new TourStep(() => scheduledTop, "Scheduled texts",
@@ -84,8 +84,8 @@ internal sealed partial class MainForm : Form
             new TourStep(TourBackupWindow, "The Backup window",
                 "Plug the iPhone into this PC with its cable and click Back up now. The bar shows how far along it is " +
                 "and about how long is left. Unlock the iPhone and tap Trust if it asks.",
-                tourOpenBackup,
-                tourCloseBackup),
+                OpenTourBackup,
+                CloseTourBackup),
             new TourStep(() => darkToggle, "Dark mode",
                 "Switch between light and dark with one click."),
             new TourStep(() => menuButton, "Menu",

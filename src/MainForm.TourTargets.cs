@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.Net.Http;
 using System.Windows.Forms;
 using Pelravia.Shared;
-using IO = System.IO.File;
 
 namespace Pelravia;
 
@@ -13,18 +12,18 @@ internal sealed partial class MainForm : Form
     private void RestyleIconButton(Button b, string name, int size, string? text = null, int extra = 0)
     {
         var old = b.Image;
-        b.Image = Icons.Draw(name, st(size), Icons.Style.Glossy, Theme.Text, Theme.Dark);
+        b.Image = Icons.Draw(name, Scaled(size), Icons.Style.Glossy, Theme.Text, Theme.Dark);
         old?.Dispose();
         b.Text = text ?? "";
         b.Font = new Font("Segoe UI Semibold", 10);
         b.ImageAlign = text == null ? ContentAlignment.MiddleCenter : ContentAlignment.MiddleLeft;
         b.TextImageRelation = text == null ? TextImageRelation.Overlay : TextImageRelation.ImageBeforeText;
-        b.Padding = new Padding(st(3), 0, st(3), 0);
-        int tw = text == null ? 0 : TextRenderer.MeasureText(text, b.Font).Width + st(6);
-        b.Width = st(size) + st(14) + tw + extra;
+        b.Padding = new Padding(Scaled(3), 0, Scaled(3), 0);
+        int tw = text == null ? 0 : TextRenderer.MeasureText(text, b.Font).Width + Scaled(6);
+        b.Width = Scaled(size) + Scaled(14) + tw + extra;
     }
 
-    // Tour handshakes (tour.md): controls for the walkthrough to spotlight.
+    // Tour targets: controls for the walkthrough to spotlight.
     private Control? TourList() => convList;
     private Control? TourThreadList() => convList;
     private Control? TourSearch() => searchPill;
@@ -46,20 +45,20 @@ internal sealed partial class MainForm : Form
     private Control? TourSearchAll() => searchAllButton;
     private Control? TourPinsAll() => pinsAllButton;
 
-    // Tour handshakes (tour.md): open world-level windows, highlight menu entries.
+    // Tour targets: windows the walkthrough opens and closes, and the top-bar buttons.
     private Control? TourPinDialog()
     {
         if (tourPinned is null || tourPinned.IsDisposed) return null;
         return tourPinned;
     }
-    private void tourShowPinDialog()
+    private void ShowTourPinDialog()
     {
         tourPinned = AllPinnedWindow();
         tourPinned.StartPosition = FormStartPosition.Manual;
         tourPinned.Location = new Point(Left + (Width - tourPinned.Width) / 2, Top + (Height - tourPinned.Height) / 2);
         tourPinned.Show(this);
     }
-    private void tourHidePinDialog()
+    private void HideTourPinDialog()
     {
         tourPinned?.Close();
         tourPinned = null;
@@ -78,13 +77,13 @@ internal sealed partial class MainForm : Form
         return backupWindow;
     }
 
-    private void tourOpenBackup()
+    private void OpenTourBackup()
     {
         // Only a Tour-opened window closes again: one the user looked at first stays.
         tourOpenedBackup = backupWindow is null || backupWindow.IsDisposed;
         ShowBackupWindow(false);
     }
-    private void tourCloseBackup()
+    private void CloseTourBackup()
     {
         if (tourOpenedBackup && !BackupRunning) backupWindow?.Close();
         tourOpenedBackup = false;
@@ -104,7 +103,7 @@ internal sealed partial class MainForm : Form
         return tourPopup.MicButton;
     }
 
-    private void tourPlayNote(string setting)
+    private void PlayTourNote(string setting)
     {
         state.Sound = setting;
         state.Save();

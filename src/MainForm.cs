@@ -222,8 +222,8 @@ internal sealed partial class MainForm : Form {
     /// password, read it back, compare the counts, and that a wrong one can't open it.</summary>
     private void CloudSelfTest(string folder) {
         var kept = CloudBackup.LoadKey();   // the user's own key, put back afterwards
-        var (key, salt) = CloudBackup.NewKey("test-only-Passw0rd");
-        CloudBackup.SaveKey(key, salt);
+        var (salt, key) = CloudBackup.NewKey("test-only-Passw0rd");
+        CloudBackup.SaveKey(salt, key);
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var (file, wrote) = CloudBackup.BackUp(CloudBackup.Collect(history), folder);
         var size = new FileInfo(file).Length;
@@ -423,7 +423,7 @@ internal sealed partial class MainForm : Form {
 
     private void SetMicIcon(string name) {
         var old = micButton.Image;
-        micButton.Image = Icons.Mic(LogicalToDeviceUnits(38), name != "mic",
+        micButton.Image = Icons.Mic(LogicalToDeviceUnits(IconSize), name != "mic",
             name == "miclive2");
         old?.Dispose();
     }

@@ -12,7 +12,7 @@ internal sealed partial class NewTextDialog : Form
     private readonly Font smallFont;
 
     private const int RowH = 44;
-    private const int Shown = 10;
+    private const int MaxRows = 10;
 
     public Conversation? Thread { get; private set; }
     public string? Address { get; private set; }
@@ -33,7 +33,7 @@ internal sealed partial class NewTextDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         Font = new Font("Segoe UI", 9.5f);
         ClientSize = new Size(460, 564);
-        // Parchment in the custom colour scheme, like the rest of the window.
+        // The theme's colours, like the rest of the window.
         BackColor = Theme.Back;
         ForeColor = Theme.Text;
 
@@ -114,7 +114,7 @@ internal sealed partial class NewTextDialog : Form
 
     private static string Pretty(string address)
     {
-        string d = new((address.Where(char.IsDigit).ToArray()));
+        string d = new(address.Where(char.IsDigit).ToArray());
         if (address.Contains('@'))
             return address;
         if (d.Length == 11 && d[0] == '1')
@@ -142,7 +142,7 @@ internal sealed partial class NewTextDialog : Form
                     : 0;
             var shown = all.Select(s => (s, r: Rank(s))).Where(x => x.r > 0)
                            .OrderByDescending(x => x.r).ThenByDescending(x => x.s.Thread?.LastTime ?? DateTime.MinValue)
-                           .ThenBy(x => x.s.Name).Take(Shown).Select(x => x.s).ToList();
+                           .ThenBy(x => x.s.Name).Take(MaxRows).Select(x => x.s).ToList();
             list.Items.AddRange(shown.Cast<object>().ToArray());
             if (list.Items.Count > 0)
                 list.SelectedIndex = 0;

@@ -26,7 +26,7 @@ internal static partial class OneTimeCode
 
   public static void Copy(string code)
   {
-    try { System.Windows.Forms.Clipboard.SetText(code); } catch (Exception) { return; }
+    try { Clipboard.SetText(code); } catch (Exception) { return; }
     // A one-time code left in the clipboard is a standing invitation to paste a
     // working two-factor credential somewhere inappropriate, so it only stays
     // put long enough to actually use
@@ -35,7 +35,7 @@ internal static partial class OneTimeCode
     clear.Tick += (_, _) =>
     {
       clear?.Stop();
-      try { if (System.Windows.Forms.Clipboard.ContainsText() && System.Windows.Forms.Clipboard.GetText() == code) { System.Windows.Forms.Clipboard.Clear(); } } catch (Exception) { }
+      try { if (Clipboard.ContainsText() && Clipboard.GetText() == code) { Clipboard.Clear(); } } catch (Exception) { }
     };
     clear.Start();
   }

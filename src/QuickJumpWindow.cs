@@ -38,11 +38,11 @@ internal sealed class QuickJumpWindow : Form
             if (e.Index < 0 || list.Items[e.Index] is not Conversation c) return;
             using (var b = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? Theme.Selected : Theme.InputBack))
                 e.Graphics.FillRectangle(b, e.Bounds);
-            string why = c.IsGroup ? "Group" : c.ReplyTo != null && c.ReplyTo != c.Title ? c.ReplyTo : "";
+            string detail = c.IsGroup ? "Group" : c.ReplyTo != null && c.ReplyTo != c.Title ? c.ReplyTo : "";
             TextRenderer.DrawText(e.Graphics, c.Title, list.Font,
                 new Rectangle(e.Bounds.X + 10, e.Bounds.Y, e.Bounds.Width - 150, e.Bounds.Height), Theme.Text,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-            TextRenderer.DrawText(e.Graphics, why, Font,
+            TextRenderer.DrawText(e.Graphics, detail, Font,
                 new Rectangle(e.Bounds.Right - 150, e.Bounds.Y, 140, e.Bounds.Height), Theme.SubText,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.EndEllipsis);
         };

@@ -34,7 +34,7 @@ internal sealed class QuietHours
         return e <= now ? e.AddDays(1) : e;
     }
 
-    private static string Time(TimeSpan t) { var d = DateTime.Today.Add(t); return d.ToString("h:mm tt"); }
+    private static string Time(TimeSpan t) { return DateTime.Today.Add(t).ToString("h:mm tt"); }
 
     public string Describe()
     {

@@ -65,11 +65,11 @@ internal sealed class QuietHoursDialog : Form
         foreach (Control c in Controls)
             switch (c)
             {
-                case CheckBox cb: cb.CheckedChanged += (_, _) => Refresh2(); break;
-                case RadioButton r: r.CheckedChanged += (_, _) => Refresh2(); break;
-                case DateTimePicker p: p.ValueChanged += (_, _) => Refresh2(); break;
+                case CheckBox cb: cb.CheckedChanged += (_, _) => Recheck(); break;
+                case RadioButton r: r.CheckedChanged += (_, _) => Recheck(); break;
+                case DateTimePicker p: p.ValueChanged += (_, _) => Recheck(); break;
             }
-        Refresh2();
+        Recheck();
     }
 
     private void Read()
@@ -84,7 +84,7 @@ internal sealed class QuietHoursDialog : Form
 
     private void SetDays(Func<DayOfWeek, bool> on) { foreach (var cb in days) cb.Checked = on((DayOfWeek)cb.Tag!); }
 
-    private void Refresh2()
+    private void Recheck()
     {
         Read();
         foreach (Control c in Controls)

@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 namespace Pelravia;
 
-/// <summary>One message you asked to send later — held on THIS Windows account (#157).</summary>
+/// <summary>One message you asked to send later — held on THIS Windows account.</summary>
 internal sealed class ScheduledText
 {
     public const string Waiting = "Waiting";
@@ -31,15 +31,14 @@ internal static class ScheduleStore
 
     public static List<ScheduledText> Load()
     {
-        var all = AppData.Read<List<ScheduledText>>(File);
-        return all;
+        return AppData.Read<List<ScheduledText>>(File);
     }
 
     /// <summary>Ordered by time before writing.</summary>
     public static void Save(List<ScheduledText> all) => AppData.Write(File, all.OrderBy(s => s.When).ToList());
 }
 
-/// <summary>Pick when a message should send — same shape as the snippet dialog (#157).</summary>
+/// <summary>Pick when a message should send.</summary>
 internal sealed class ScheduleDialog : Form
 {
     private readonly DateTimePicker date, time;

@@ -1,6 +1,6 @@
 namespace Pelravia;
 
-/// <summary>Queue management: nothing's lost when the phone's unreachable at send time (#158).</summary>
+/// <summary>Queue management: nothing's lost when the phone's unreachable at send time.</summary>
 internal sealed class ScheduledWindow : Form
 {
     private readonly Func<ScheduledText, Task<string?>> send;
@@ -52,7 +52,7 @@ internal sealed class ScheduledWindow : Form
     private void Fill()
     {
         // Keep the selection across a refill — a re-sort
-        // otherwise throws away what the user clicked (#205).
+        // otherwise throws away what the user clicked.
         var keep = Selected?.Id;
         list.BeginUpdate();
         list.Items.Clear();

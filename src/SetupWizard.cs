@@ -196,15 +196,11 @@ internal sealed class SetupWizard : Form
         wasNotOk = false;
 
         content.SuspendLayout();
-        var warn = this.warning;
-        var stat = this.status;
-        stat.Visible = warn.Visible = false;
-        var pin = pinPanel; var phoneList = phones;
-        pin.Visible = phoneList.Visible = false;
-        phoneList.Items.Clear();
+        status.Visible = warning.Visible = false;
+        pinPanel.Visible = phones.Visible = false;
+        phones.Items.Clear();
         actions.Controls.Clear();
 
-        var mac = Environment.MachineName;
         switch (i)
         {
             case (int)Step.Welcome:
@@ -240,7 +236,7 @@ internal sealed class SetupWizard : Form
                 body.Text =
                     "The iPhone only shares texts with a PC you allow. On your iPhone:\n\n" +
                     "1.  Open Settings > Bluetooth.\n" +
-                    $"2.  Tap the ⓘ next to {mac}.\n" +
+                    $"2.  Tap the ⓘ next to {Environment.MachineName}.\n" +
                     "3.  Turn on Show Notifications (and Sync Contacts if you see it).\n" +
                     "4.  If a popup asks to allow notifications, tap Allow.\n\n" +
                     "This page notices by itself when it's done.";
@@ -342,7 +338,7 @@ internal sealed class SetupWizard : Form
             switch (current)
             {
                 case (int)Step.Bluetooth: result = await probe.BluetoothAsync(); break;
-                case (int)Step.Pair: result = (await probe.PairedAsync()).Item1; break;
+                case (int)Step.Pair: result = (await probe.PairedAsync()).Check; break;
                 case (int)Step.Allow: result = await probe.MessagesAsync(); break;
                 case (int)Step.History: result = await CheckHistoryAsync(); break;
                 default: return;

@@ -24,7 +24,7 @@ internal static class Tapbacks
     // And an emoji from anyone who's not in iMessage, who has no tapback at all.
     private static readonly Regex Emoji = new("^Reacted (.+?) to (?:“(.*)”|(an image|a video|an attachment|a message))$", RegexOptions.Singleline);
 
-    private const int Quote = 100;
+    private const int MaxQuote = 100;
 
     public static string Quoted(ChatMessage m)
     {
@@ -34,7 +34,7 @@ internal static class Tapbacks
             return a == null ? "a message" : a.IsImage ? "an image" : a.IsVideo ? "a video" : "an attachment";
         }
         var t = m.Text.ReplaceLineEndings(" ");
-        return "“" + (t.Length > Quote ? t[..Quote] + "…" : t) + "”";
+        return "“" + (t.Length > MaxQuote ? t[..MaxQuote] + "…" : t) + "”";
     }
 
     public static string Build(string emoji, ChatMessage target)

@@ -57,15 +57,15 @@ sealed class ThumbCache
         Loaded?.Invoke();
     }
 
-    /// Disk cache first, then a fresh decode. Either way the grid gets a
+    /// Disk cache first, then a fresh decode. Either way the reader gets a
     /// GdiPlus-owned copy.
     private static Bitmap Load(Attachment a)
     {
         string cached = Path.Combine(DiskDir, Path.GetFileName(a.Path!) + ".jpg");
         if (File.Exists(cached))
         {
-            using var on = new Bitmap(cached); // a bitmap opened from a file keeps the file locked
-            return new Bitmap(on);
+            using var fromDisk = new Bitmap(cached); // a bitmap opened from a file keeps the file locked
+            return new Bitmap(fromDisk);
         }
 
         Thumbnails.Pixels p = Thumbnails.DecodeAsync(AttachmentFiles.Plain(a), MaxSide).GetAwaiter().GetResult();

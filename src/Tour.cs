@@ -14,7 +14,7 @@ sealed class Tour
     readonly Form main;
     readonly IReadOnlyList<TourStep> steps;
     readonly Form shade, ring;
-    readonly Tour.Card card;
+    readonly Card card;
     int at;
     bool entered;
 

@@ -51,9 +51,9 @@ sealed class TrayNotificationWindow : Form
         Say("How long it stays on screen", heading, gap: 8);
         Panel when = new() { Location = new Point(Left, y), Size = new Size(620, 34) };
         int x = 0;
-        foreach ((int seconds_, string label) in Times)
+        foreach ((int optionSeconds, string label) in Times)
         {
-            RadioButton time = new() { Text = label, AutoSize = true, Location = new Point(x, 4), Tag = seconds_, Checked = seconds_ == seconds };
+            RadioButton time = new() { Text = label, AutoSize = true, Location = new Point(x, 4), Tag = optionSeconds, Checked = optionSeconds == seconds };
             times.Add(time);
             when.Controls.Add(time);
             x += time.PreferredSize.Width + 16;

@@ -26,9 +26,9 @@ sealed class TwoToneMenuRenderer : ToolStripProfessionalRenderer
         int Width(TextFormatFlags f) => TextRenderer.MeasureText(e.Graphics, first, e.TextFont,
                                                                  e.TextRectangle.Size, f).Width;
         TextRenderer.DrawText(e.Graphics, first, e.TextFont, e.TextRectangle, e.TextColor, flags);
-        int tail = Width(flags | TextFormatFlags.NoPadding);
-        int extra = (Width(flags & ~TextFormatFlags.NoPadding) - tail) / 2;
-        int x = e.TextRectangle.X + extra + tail;
+        int firstWidth = Width(flags | TextFormatFlags.NoPadding);
+        int extra = (Width(flags & ~TextFormatFlags.NoPadding) - firstWidth) / 2;
+        int x = e.TextRectangle.X + extra + firstWidth;
         Rectangle rest = new(x, e.TextRectangle.Y, Math.Max(0, e.TextRectangle.Right - x + 40), e.TextRectangle.Height);
         flags |= TextFormatFlags.NoPadding;
         if (bold is null || bold.Size != e.TextFont.Size || bold.FontFamily.Name != e.TextFont.FontFamily.Name)

@@ -24,13 +24,13 @@ internal interface IPhoneLink : IAsyncDisposable
 /// </summary>
 internal sealed class MapLink : IPhoneLink
 {
-    InboxWatcher ws;
+    InboxWatcher inbox;
     readonly SemaphoreSlim gate = new(1, 1);
     MapClient? map;
 
     public MapLink(InboxWatcher watcher)
     {
-        ws = watcher;
+        inbox = watcher;
         Name = "iPhone";
     }
 
@@ -80,7 +80,7 @@ internal sealed class MapLink : IPhoneLink
     async Task<List<IncomingText>> PollLockedAsync(MapClient map)
     {
         var result = new List<IncomingText>();
-        foreach (var (m, isNew) in await ws.PollAsync(map, 50))
+        foreach (var (m, isNew) in await inbox.PollAsync(map, 50))
         {
             var text = m.Subject;
             var address = m.SenderAddress;
@@ -205,7 +205,7 @@ internal sealed class DemoLink : IPhoneLink
             Time = v.Time, FromMe = v.FromMe, Text = v.Text, ReadAt = read,
             Delivered = delivered, Service = "iMessage",
         };
-        h.Conversations.Add(Wt("+15550101",
+        h.Conversations.Add(Chat("+15550101",
         [
             (1500, false, "Did you see the photos from the weekend?"),
             (1490, true, "Yes! The lake one is amazing"),
@@ -215,27 +215,27 @@ internal sealed class DemoLink : IPhoneLink
             (90, true, "Thursday works. Same place?"),
             (88, false, "Perfect, 12:30"),
         ], h, now));
-        h.Conversations.Add(Wt("+15550102",
+        h.Conversations.Add(Chat("+15550102",
         [
             (3000, false, "Call me when you get a chance"),
             (2990, true, "Will do after work"),
             (300, false, "The game starts at 4 on Sunday"),
             (295, true, "I'll be there"),
         ], h, now));
-        h.Conversations.Add(Wt("+15550104",
+        h.Conversations.Add(Chat("+15550104",
         [
             (6000, true, "Thanks for the ride today!"),
             (5990, false, "Anytime"),
         ], h, now));
-        h.Conversations.Add(Wt("+15550142",
+        h.Conversations.Add(Chat("+15550142",
         [
             (400, false, "Your table for 4 is confirmed for Friday at 7:30. Reply C to cancel."),
         ], h, now));
-        h.Conversations.Add(Wt("72975",
+        h.Conversations.Add(Chat("72975",
         [
             (30, false, "Your Demo Bank verification code is 482913. Don't share it with anyone."),
         ], h, now)); // most recent thread, with a verification code
-        h.Conversations.Add(Wt("+15550103",
+        h.Conversations.Add(Chat("+15550103",
         [
             (9000, false, "Here's the address: 1200 Main St, Suite 4"),
             (8990, true, "Got it, see you at 10"),
@@ -318,7 +318,7 @@ internal sealed class DemoLink : IPhoneLink
         return (png, jpg);
     }
 
-    static Conversation Wt(string addr, (int Mins, bool FromMe, string Text)[] msgs, HistoryData h, DateTime now)
+    static Conversation Chat(string addr, (int Mins, bool FromMe, string Text)[] msgs, HistoryData h, DateTime now)
     {
         var c = new Conversation { Key = "1:" + HistoryData.Norm(addr), Title = h.NameFor(addr) ?? addr, ReplyTo = addr };
         foreach (var (mins, fromMe, text) in msgs) c.Messages.Add(new ChatMessage { Time = now.AddMinutes(-mins), FromMe = fromMe, Text = text });

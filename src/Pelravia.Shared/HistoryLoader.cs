@@ -50,17 +50,17 @@ public static class HistoryLoader
         if (EncryptedBackup.IsEncrypted(chosen))
             return new BackupStatus(chosen, BackupDate(chosen), true, inFlight && chosen != newest);
 
-        bool readable;
+        bool encrypted;
         try
         {
             using (var m = Open(Path.Combine(chosen, "Manifest.db"))) Query(m, "SELECT COUNT(*) FROM Files", _ => { });
             var sms = InBackup(chosen, "HomeDomain-Library/SMS/sms.db");
-            readable = !File.Exists(sms);
-            if (!readable) using (var s = Open(sms)) Query(s, "SELECT COUNT(*) FROM message", _ => { });
+            encrypted = !File.Exists(sms);
+            if (!encrypted) using (var s = Open(sms)) Query(s, "SELECT COUNT(*) FROM message", _ => { });
         }
-        catch (SqliteException) { readable = true; }
+        catch (SqliteException) { encrypted = true; }
 
-        return new BackupStatus(chosen, BackupDate(chosen), readable, inFlight && chosen != newest);
+        return new BackupStatus(chosen, BackupDate(chosen), encrypted, inFlight && chosen != newest);
     }
 
     /// <summary>The result of looking at the machine's backups for a phone.</summary>

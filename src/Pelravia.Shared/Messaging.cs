@@ -41,11 +41,10 @@ public sealed class MapClient : IAsyncDisposable
             using (device)
             {
                 if (device is null) continue;
-                RfcommDeviceService svc;
                 var res = await device.GetRfcommServicesForIdAsync(RfcommServiceId.FromUuid(MasUuid), BluetoothCacheMode.Uncached);
                 if (res.Error != BluetoothError.Success) { why = $"{device.Name}: {res.Error}"; continue; }
                 if (res.Services.Count == 0) continue;
-                svc = res.Services[0];
+                var svc = res.Services[0];
 
                 var socket = new StreamSocket();
                 try
@@ -151,8 +150,8 @@ public sealed record BMessage(string? FromTel, string? FromEmail, string? FromNa
         s = s.Replace("\r\n", "\n");
         string? tel = null, email = null, name = null;
         // The sender's vCard leads the envelope - the first TEL/EMAIL/FN is it.
-        int comment = s.IndexOf("BEGIN:BENV", StringComparison.Ordinal);
-        foreach (var l in (comment < 0 ? s : s[..comment]).Split('\n'))
+        int envelope = s.IndexOf("BEGIN:BENV", StringComparison.Ordinal);
+        foreach (var l in (envelope < 0 ? s : s[..envelope]).Split('\n'))
         {
             if (l.StartsWith("TEL", StringComparison.Ordinal)) tel ??= Value(l);
             else if (l.StartsWith("EMAIL", StringComparison.Ordinal)) email ??= Value(l);

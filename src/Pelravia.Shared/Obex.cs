@@ -120,7 +120,7 @@ public sealed class Obex
 
     /// <summary>Sends one request and reads the response. <paramref name="connectResponse"/> means the
     /// response is a 7-byte packet (adds version/flags/max-size) rather than 3.</summary>
-    private async Task<(byte Opcode, byte[] Response, Dictionary<byte, byte[]> Headers)> RequestAsync(byte opcode, byte[] payload, bool connectResponse = false)
+    private async Task<(byte Code, byte[] Response, Dictionary<byte, byte[]> Headers)> RequestAsync(byte opcode, byte[] payload, bool connectResponse = false)
     {
         int total = payload.Length + 3;
         if (total > maxPacket && opcode != 0x80) throw new ObexException($"packet {total} > {maxPacket}", 0);
@@ -132,8 +132,7 @@ public sealed class Obex
         var head = await ReadExactAsync(3);
         int length = (head[1] << 8) | head[2];
         if (length < 3 || (connectResponse && length < 7)) throw new ObexException($"malformed OBEX response length {length}", 0);
-        var rest = await ReadExactAsync(length - 3);
-        byte[] resp = rest;
+        var resp = await ReadExactAsync(length - 3);
         int hdrStart = connectResponse ? 4 : 0;
         return (head[0], resp[..Math.Min(hdrStart, resp.Length)], ParseHeaders(resp[Math.Min(hdrStart, resp.Length)..]));
     }
