@@ -61,4 +61,3 @@ internal sealed class PagePrinter : PrintDocument
         e.HasMorePages = ++next < order.Count;
     }
 }
-internal record IncomingText(string Address, string Name, DateTime Time, string Text, bool IsNew);

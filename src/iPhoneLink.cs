@@ -3,6 +3,8 @@ using Pelravia.Shared;
 
 namespace Pelravia;
 
+internal record IncomingText(string Address, string Name, DateTime Time, string Text, bool IsNew);
+
 /// <summary>The phone side of a conversation window.</summary>
 internal interface IPhoneLink : IAsyncDisposable
 {
