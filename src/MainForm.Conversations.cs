@@ -37,6 +37,7 @@ internal sealed partial class MainForm : Form
                     t.Address.Length > 0 ? t.Address : null, t.Name ?? who);
             }
             if (t.Time > state.LastSeen) state.LastSeen = t.Time;
+            var hushed = quiet && !ComesThroughQuiet(conv.Key);
             // The copy arriving over Bluetooth can be a little out of step with the
             // notification for the same message, so compare by the words, not by the
             // minute they were stamped.
@@ -52,7 +53,7 @@ internal sealed partial class MainForm : Form
                         Title = conv.Title, Time = t.Time, FromMe = false, Text = t.Text });
                 if (conv == current) chat.RefreshLayout();
                 if (t.IsNew && (conv != current || ActiveForm != this) && !winQuiet && !IsMuted(conv.Key)
-                    && !(quiet && !ComesThroughQuiet(conv.Key) && state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
+                    && (!hushed || !state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
                 continue;
             }
             var msg = new ChatMessage
@@ -77,7 +78,6 @@ internal sealed partial class MainForm : Form
             if (t.IsNew && state.AutoReply.ShouldReply(conv, t.Text)
                         && !autoReplyTo.Any(x => x.Item1 == conv)) autoReplyTo.Add((conv, t.Text));
             if (!t.IsNew || looking) continue;
-            var hushed = quiet && !ComesThroughQuiet(conv.Key);
             if (IsMuted(conv.Key)) continue;
             if (!hushed) sound = true;
             if (!winQuiet && (!hushed || !state.Quiet.MutePopups)) ShowPopup(conv, t.Text);
